@@ -490,7 +490,7 @@ internal sealed class AppSettings
                 string contents = File.ReadAllText(filePath);
                 AppSettings applicationSettings =
                     AppSettings.FromHashtable(
-                        (Hashtable)JsonParser.Parse(contents));
+                        (Hashtable)JSON.JsonDecode(contents));
                 return applicationSettings;
             }
         }
@@ -511,7 +511,7 @@ internal sealed class AppSettings
         {
             string path = GetAppSettingsFile();
             string contents =
-                JsonParser.Stringify(AppSettings.ToHashtable(this));
+                JSON.JsonEncode(AppSettings.ToHashtable(this));
             File.WriteAllText(path, contents);
         }
         catch (Exception exception)

@@ -1,11 +1,13 @@
 using System.Windows.Forms;
 
-internal static class AppStartup
+internal static partial class AppStartup
 {
     public static void ConfigureApplication()
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -178,7 +178,7 @@ internal sealed class HttpServer
                     var request = new HttpExchange(url, queryString);
                     if (url == "data_in" || url == "file_in")
                     {
-                        request.SetContent(contents);
+                        request.SetBody(contents);
                         if (headers.ContainsKey("X-File"))
                         {
                             request.GetHeaders().Add("X-File", headers["X-File"]);
@@ -190,7 +190,7 @@ internal sealed class HttpServer
                     int rStatus = _files.ContainsKey(url) ? _files[url].Invoke(request) : 404;
 
                     Write($"HTTP/1.0 {rStatus} {HttpResonses[rStatus]}\r\n", client);
-                    Write($"{Program.AppIdentifier}\r\n", client);
+                    Write($"Server: {Program.AppIdentifier}\r\n", client);
                     request.SetHeader("Content-Length", request.GetOutput().Length.ToString());
 
                     for (int n = 0; n < request.GetHeaders().Count; n++)
@@ -218,7 +218,7 @@ internal sealed class HttpServer
 
                     if (!string.IsNullOrWhiteSpace(dataFromSocket))
                     {
-                        LabelRenderer.PrintLabel(dataFromSocket);
+                        LabelPrintService.PrintZpl(dataFromSocket);
                     }
                 }
             }

@@ -46,7 +46,7 @@ internal sealed class LabelPrintService
                 try
                 {
                     var fontsPath = AppSettings.GetBackupDirectory();
-                    var fontsArray = (ArrayList)JsonParser.DecodeJSON(appConfig.GetNotes());
+                    var fontsArray = (ArrayList)JSON.JsonDecode(appConfig.GetNotes());
                     foreach (Hashtable font in fontsArray)
                     {
                         var fileName = SystemHelper.SanitizeFileName(font["FileName"].ToString());
@@ -67,7 +67,7 @@ internal sealed class LabelPrintService
                 try
                 {
                     var graphicsPath = AppSettings.GetReportDirectory();
-                    var graphicsArray = (ArrayList)JsonParser.DecodeJSON(appConfig.GetTag());
+                    var graphicsArray = (ArrayList)JSON.JsonDecode(appConfig.GetTag());
                     foreach (Hashtable gg in graphicsArray)
                     {
                         var fileName = SystemHelper.SanitizeFileName(gg["FileName"].ToString());
@@ -211,7 +211,7 @@ internal sealed class LabelPrintService
 
     internal static string JoinLines(string printerData)
     {
-        var payload = printerData.Split(new[] { "^XA", "\r\n", "\n\r" }, StringSplitOptions.RemoveEmptyEntries);
+        var payload = printerData.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
         StringBuilder strBuilder;
         var zplCmds = new StringBuilder();
 
@@ -231,7 +231,7 @@ internal sealed class LabelPrintService
         //check if encoded data
         try
         {
-            Hashtable zplCmdsDataParams = (Hashtable)JsonParser.DecodeJSON(printerData);
+            Hashtable zplCmdsDataParams = (Hashtable)JSON.JsonDecode(printerData);
             try
             {
                 config.SetWidth(Convert.ToSingle(zplCmdsDataParams["Dpi"]));

@@ -35,7 +35,7 @@ sealed class WebServer
     /// <summary>
     /// The request handlers.
     /// </summary>
-    private Dictionary<string, ItemCallback> requestHandlerBy = new Dictionary<string, ItemCallback>();
+    private Dictionary<string, ItemComparer> requestHandlerBy = new Dictionary<string, ItemComparer>();
 
     /// <summary>
     /// Maps <see cref="System.Net.HttpStatusCode"/> values to status text.
@@ -249,7 +249,7 @@ sealed class WebServer
             Thread.Sleep(100);
     }
 
-    public void RegisterHandler(string name, ItemCallback handler)
+    public void RegisterHandler(string name, ItemComparer handler)
     {
         this.requestHandlerBy[name] = handler;
     }
@@ -494,6 +494,7 @@ public sealed class TrayForm : Form
         this.notifyIcon.Text = this.Text = StringDecoder.mj(2077292530);
 
         this.notifyIcon.Visible = true;
+        StatusNotifier.SetIcon(this.notifyIcon);
 
         var mnu_contextmenu = new ContextMenuStrip();
         mnu_contextmenu.Items.Add(StringDecoder.mj(2077292507), null, this.OnStatusClick);

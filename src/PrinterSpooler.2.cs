@@ -104,16 +104,6 @@ internal sealed partial class PrinterSpooler
 		public uint AveragePpm;
 	}
 
-	[StructLayout(LayoutKind.Sequential)]
-	private struct PrinterDefaults
-	{
-		public nint DataTypeHandle;
-
-		public nint DevModeHandle;
-
-		public AccessMask Access;
-	}
-
 	internal struct PrinterRecord
 	{
 		public string Label;
@@ -122,7 +112,7 @@ internal sealed partial class PrinterSpooler
 
 		public string Identifier;
 
-		public PrintRole Role;
+		public PortKind Role;
 
 		internal int Flags;
 	}
@@ -130,36 +120,21 @@ internal sealed partial class PrinterSpooler
 	[DllImport("winspool.drv", EntryPoint = "AddPrinter", CharSet = CharSet.Auto, SetLastError = true)]
 	private static extern IntPtr AddPrinter(string serverName, uint level, [In] ref PrinterInfo2 printerInfo);
 
-	[DllImport("winspool.drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-	private static extern bool OpenPrinter(string printerName, out IntPtr printerHandle, ref PrinterDefaults defaults);
-
-	[DllImport("winspool.drv", EntryPoint = "ClosePrinter")]
-	private static extern bool ClosePrinter(IntPtr printerHandle);
-
-	[DllImport("winspool.drv", EntryPoint = "DeletePrinter")]
-	private static extern bool DeletePrinter(IntPtr printerHandle);
-
-	[DllImport("winspool.drv", EntryPoint = "XcvDataW", CharSet = CharSet.Unicode, SetLastError = true)]
-	private static extern bool XcvData(IntPtr xcvHandle, string dataName, IntPtr inputData, uint inputDataSize, out IntPtr outputData, uint outputDataSize, out uint outputNeeded, out uint status);
-
-	[DllImport("winspool.drv", EntryPoint = "EnumPortsA", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true)]
-	private static extern int EnumPorts(string serverName, int level, IntPtr portBuffer, int bufferSize, ref int bytesNeeded, ref int portsReturned);
-
 	internal static void AddPort(PortInfo portInfo)
 	{
-		ExecuteXcvCommand(portInfo, "XcvData", "XcvMonitor Local Port");
+		ExecuteXcvCommand(portInfo, "AddPort", "XcvMonitor Local Port");
 	}
 
 	internal static void RemovePort(PortInfo portInfo)
 	{
-		ExecuteXcvCommand(portInfo, "ConfigureCOMPort", "XcvMonitor Local Port");
+		ExecuteXcvCommand(portInfo, "DeletePort", "XcvMonitor Local Port");
 	}
 
 	internal static void ExecuteXcvCommand(PortInfo portInfo, string command, string monitorName)
 	{
 		PrinterDefaults defaults = new PrinterDefaults
 		{
-			Access = AccessMask.ServerAccessAdminister
+			DesiredAccess = AccessRights.ServerAdminister
 		};
 		// Opens the local server's port monitor with administer access, for example
 		// "\\.\XcvMonitor Local Port". A failure throws before the try block, so no close is
@@ -219,44 +194,13 @@ internal sealed partial class PrinterSpooler
 	}
 
 	/// <summary>
-	/// Throws with the Win32 error text when the spooler rejects the printer.
-	/// </summary>
-	internal static void InstallPrinter(string printerName, string portName)
-	{
-		IntPtr nullHandle = new IntPtr(0);
-		PrinterInfo2 printerInfo = default(PrinterInfo2);
-		printerInfo.ServerName = string.Empty;
-		printerInfo.PrinterName = printerName;
-		printerInfo.ShareName = string.Empty;
-		printerInfo.PortName = portName;
-		printerInfo.DriverName = "WinPrint";
-		printerInfo.Comment = string.Empty;
-		printerInfo.Location = "RAW";
-		printerInfo.DevModeHandle = nullHandle;
-		printerInfo.SeparatorFile = string.Empty;
-		printerInfo.PrintProcessor = "WinPrint";
-		printerInfo.DataType = "Local Port";
-		printerInfo.Parameters = string.Empty;
-		printerInfo.SecurityDescriptor = nullHandle;
-		printerInfo.Attributes = 4097u;
-		// Level 2 matches PrinterInfo2, and a null server name targets the local machine. The
-		// returned handle is only closed; the printer stays installed.
-		IntPtr printerHandle = AddPrinter(null, 2u, ref printerInfo);
-		if (printerHandle == IntPtr.Zero)
-		{
-			throw new Exception(@"Cannot create new Printer " + printerName + " - " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
-		}
-		ClosePrinter(printerHandle);
-	}
-
-	/// <summary>
 	/// Throws when the printer cannot be opened, but reports a failed deletion by returning false.
 	/// </summary>
 	internal static bool DeletePrinterByName(string printerName)
 	{
 		PrinterDefaults defaults = new PrinterDefaults
 		{
-			Access = AccessMask.PrinterAllAccess
+			DesiredAccess = AccessRights.PrinterAllAccess
 		};
 		if (!OpenPrinter(printerName, out var printerHandle, ref defaults))
 		{

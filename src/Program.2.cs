@@ -2,7 +2,7 @@ using VirtualZPLPrinterWindows.Properties;
 using System;
 using System.Windows.Forms;
 
-static class AppStartup
+static partial class AppStartup
 {
     /// <summary>
     /// Das ist der Haupteinstiegspunkt für die Anwendung.

@@ -3,7 +3,7 @@ using System;
 using System.Globalization;
 using System.Threading;
 
-static class Program
+static partial class Program
 {
 
     internal static string AppName = "Virtual ZPL Printer";
@@ -47,6 +47,10 @@ static class Program
                 else if (param == StringDecoder.Decode(2077290183))
                 {
                     ServiceHost.HandleCommand();
+                }
+                else if (param == "p" || param == "port")
+                {
+                    MessageBox.Show($"Port: {appConfig.GetScreenIndex()}");
                 }
 
                 return;

@@ -25,12 +25,18 @@ internal sealed class SystemHelper
 
     public static bool IsFreeBsd()
     {
-        return RuntimeInformation.IsOSPlatform(OSPlatform.FreeBSD);
+        return RuntimeInformation.IsOSPlatform(OSPlatform.Create("FREEBSD"));
     }
 
     public static bool IsPlatform(OSPlatform platform)
     {
         return RuntimeInformation.IsOSPlatform(platform);
+    }
+
+    //Drops the characters that a file name may not hold
+    public static string SanitizeFileName(string name)
+    {
+        return string.Concat(name.Where(c => Array.IndexOf(Path.GetInvalidFileNameChars(), c) < 0));
     }
 
     //Opens a file, folder or address with the shell

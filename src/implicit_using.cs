@@ -22,7 +22,4 @@ global using System.Windows;
 global using System.Windows.Forms;
 global using Microsoft.Win32;
 global using Neodynamic.SDK.ZPLPrinter;
-global using Neodynamic.SDK.ZPLPrinter.WindowsPrinting;
 global using SmartFormat;
-global using WindowsApplication1;
-global using ZPLPrinter;
