@@ -28,12 +28,16 @@ namespace VirtualZPLPrinterMacOS
             new SR("hiq.min.css", "text/css", Convert.ToBase64String(Encoding.UTF8.GetBytes(CSS)))
         };
 
-        internal const string HTML_SETTINGS_PAGE = """
+        private const string PAGE_HEAD = """
             <!DOCTYPE html>
-            <html><head><meta charset="utf-8"><title>{NAME} Settings</title>
+            <html><head><meta charset="utf-8"><title>{NAME}</title>
             <link rel="icon" href="favicon.ico"><link rel="stylesheet" href="hiq.min.css"></head>
             <body>
             <h1>{NAME} <small>{VERSION}</small></h1>
+
+            """;
+
+        internal const string HTML_SETTINGS_PAGE = PAGE_HEAD + """
             <p><a href="{PRODUCT_URL}">{PRODUCT_URL}</a> <a href="help">Help</a> <a href="logs">Logs</a>
             <a id="BuyLicense" href="{PRODUCT_BUY_URL}" style="visibility:{BUY_LIC_VISIBLE}">Buy license</a></p>
 
@@ -112,12 +116,7 @@ namespace VirtualZPLPrinterMacOS
             </body></html>
             """;
 
-        internal const string HTML_LOGS_PAGE = """
-            <!DOCTYPE html>
-            <html><head><meta charset="utf-8"><title>{NAME}</title>
-            <link rel="icon" href="favicon.ico"><link rel="stylesheet" href="hiq.min.css"></head>
-            <body>
-            <h1>{NAME} <small>{VERSION}</small></h1>
+        internal const string HTML_LOGS_PAGE = PAGE_HEAD + """
             <p><a href="settings">Settings</a> <a href="help">Help</a> <a href="{PRODUCT_URL}">{PRODUCT_URL}</a></p>
             <label>Log file</label>
             <select onchange="location = 'logs?log=' + encodeURIComponent(this.value)">{LOGS_FILES}</select>
@@ -125,12 +124,7 @@ namespace VirtualZPLPrinterMacOS
             </body></html>
             """;
 
-        internal const string HTML_HELP_PAGE = """
-            <!DOCTYPE html>
-            <html><head><meta charset="utf-8"><title>{NAME}</title>
-            <link rel="icon" href="favicon.ico"><link rel="stylesheet" href="hiq.min.css"></head>
-            <body>
-            <h1>{NAME} <small>{VERSION}</small></h1>
+        internal const string HTML_HELP_PAGE = PAGE_HEAD + """
             <p><a href="settings">Settings</a> <a href="logs">Logs</a> <a href="{PRODUCT_URL}">{PRODUCT_URL}</a></p>
             <h2>Sending ZPL</h2>
             <p>Send ZPL commands to this printer's port over a raw TCP socket, for example
