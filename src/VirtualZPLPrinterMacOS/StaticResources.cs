@@ -141,7 +141,8 @@ namespace VirtualZPLPrinterMacOS
               "action": "writetofile", "fileFolder": "{Documents}/label_{Ticks}",
               "fileFormat": "PNG", "compressionQuality": 100, "printTo": "Default"
             }</pre>
-            <p>An action other than <code>writetofile</code> prints the labels as PDF to the printer
+            <p>A key left out is taken as empty, so name every setting the job needs.
+            An action other than <code>writetofile</code> prints the labels as PDF to the printer
             named by <code>printTo</code>.</p>
             <h2>Output file names</h2>
             <p>The file folder and name is a template that must give an absolute path; the extension is
