@@ -27,6 +27,13 @@ internal sealed class LabelPrintService
                     licenseOwner = StringDecoder.Decode(2077291164) + appConfig.ComputeMachineId();
             }
 
+            // try to decode (if encoded)
+            string zplCmds = null;               
+            if(IsJsonWrapped(zplCommands))
+                zplCmds = ApplyJsonSettings(zplCommands, appConfig);
+            else
+                zplCmds = JoinLines(zplCommands);
+
             using var zplPrinter = new Neodynamic.SDK.ZPLPrinter.ZPLPrinter(licenseOwner, licenseKey);
 
             zplPrinter.AntiAlias = appConfig.GetIsVisible();
@@ -81,13 +88,6 @@ internal sealed class LabelPrintService
                     Log.Error("Fail while loading graphics from Settings.json: " + ex.Message + ". Details: " + ex.StackTrace);
                 }
             }
-
-            // try to decode (if encoded)
-            string zplCmds = null;               
-            if(IsJsonWrapped(zplCommands))
-                zplCmds = ApplyJsonSettings(zplCommands, appConfig);
-            else
-                zplCmds = JoinLines(zplCommands);
 
             if(appConfig.GetTitle() == StringDecoder.Decode(2077291310))
             {
@@ -234,85 +234,99 @@ internal sealed class LabelPrintService
             Hashtable zplCmdsDataParams = (Hashtable)JSON.JsonDecode(printerData);
             try
             {
-                config.SetWidth(Convert.ToSingle(zplCmdsDataParams["Dpi"]));
+                if (zplCmdsDataParams.ContainsKey("Dpi"))
+                    config.SetWidth(Convert.ToSingle(zplCmdsDataParams["Dpi"]));
             }
             catch { }
 
             try
             {
-                config.SetSpacing(Convert.ToSingle(zplCmdsDataParams["LabelWidth"]));
+                if (zplCmdsDataParams.ContainsKey("LabelWidth"))
+                    config.SetSpacing(Convert.ToSingle(zplCmdsDataParams["LabelWidth"]));
             }
             catch { }
 
             try
             {
-                config.SetIsEnabled(Convert.ToBoolean(zplCmdsDataParams["ForceLabelWidth"]));
+                if (zplCmdsDataParams.ContainsKey("ForceLabelWidth"))
+                    config.SetIsEnabled(Convert.ToBoolean(zplCmdsDataParams["ForceLabelWidth"]));
             }
             catch { }
 
             try
             {
-                config.SetMargin(Convert.ToSingle(zplCmdsDataParams["LabelHeight"]));
+                if (zplCmdsDataParams.ContainsKey("LabelHeight"))
+                    config.SetMargin(Convert.ToSingle(zplCmdsDataParams["LabelHeight"]));
             }
             catch { }
 
             try
             {
-                config.SetIsLocked(Convert.ToBoolean(zplCmdsDataParams["ForceLabelHeight"]));
+                if (zplCmdsDataParams.ContainsKey("ForceLabelHeight"))
+                    config.SetIsLocked(Convert.ToBoolean(zplCmdsDataParams["ForceLabelHeight"]));
             }
             catch { }
 
             try
             {
-                config.SetApiKey(Convert.ToString(zplCmdsDataParams["LabelBackColor"]));
+                if (zplCmdsDataParams.ContainsKey("LabelBackColor"))
+                    config.SetApiKey(Convert.ToString(zplCmdsDataParams["LabelBackColor"]));
             }
             catch { }
 
             try
             {
-                config.SetServerUrl(Convert.ToString(zplCmdsDataParams["RibbonColor"]));
+                if (zplCmdsDataParams.ContainsKey("RibbonColor"))
+                    config.SetServerUrl(Convert.ToString(zplCmdsDataParams["RibbonColor"]));
             }
             catch { }
 
             try
             {
-                config.SetIsVisible(Convert.ToBoolean(zplCmdsDataParams["AntiAlias"]));
+                if (zplCmdsDataParams.ContainsKey("AntiAlias"))
+                    config.SetIsVisible(Convert.ToBoolean(zplCmdsDataParams["AntiAlias"]));
             }
             catch { }
 
             try
             {
-                config.SetTitle(Convert.ToString(zplCmdsDataParams[StringDecoder.Decode(2077290912)]));
+                if (zplCmdsDataParams.ContainsKey(StringDecoder.Decode(2077290912)))
+                    config.SetTitle(Convert.ToString(zplCmdsDataParams[StringDecoder.Decode(2077290912)]));
             }
             catch { }
 
             try
             {
-                config.SetRefreshInterval(Convert.ToInt32(zplCmdsDataParams["CompressionQuality"]));
+                if (zplCmdsDataParams.ContainsKey("CompressionQuality"))
+                    config.SetRefreshInterval(Convert.ToInt32(zplCmdsDataParams["CompressionQuality"]));
             }
             catch { }
 
             try
             {
-                config.SetTimeoutMs(Convert.ToInt32(zplCmdsDataParams["ParserEncoding"]));
+                if (zplCmdsDataParams.ContainsKey("ParserEncoding"))
+                    config.SetTimeoutMs(Convert.ToInt32(zplCmdsDataParams["ParserEncoding"]));
             }
             catch { }
 
             try
             {
-                config.SetDisplayName(Convert.ToString(zplCmdsDataParams["OutputImageFilename"]));
+                if (zplCmdsDataParams.ContainsKey("OutputImageFilename"))
+                    config.SetDisplayName(Convert.ToString(zplCmdsDataParams["OutputImageFilename"]));
             }
             catch { }
 
             try
             {
-                config.SetFooter(Convert.ToString(zplCmdsDataParams["OutputImageFormat"]));
+                if (zplCmdsDataParams.ContainsKey("OutputImageFormat"))
+                    config.SetFooter(Convert.ToString(zplCmdsDataParams["OutputImageFormat"]));
             }
             catch { }
 
             try
             {
-                config.SetSignature(Convert.ToString(zplCmdsDataParams["OutputPrinterName"]));
+                if (zplCmdsDataParams.ContainsKey("OutputPrinterName"))
+                    config.SetSignature(Convert.ToString(zplCmdsDataParams["OutputPrinterName"]));
             }
             catch { }
 
@@ -327,7 +341,10 @@ internal sealed class LabelPrintService
                     return cleanedCmds;
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Log.Error("Fail while reading the commands of the JSON data: " + ex.Message);
+            }
         }
         catch(Exception)
         {

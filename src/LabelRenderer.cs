@@ -33,6 +33,17 @@ internal sealed class LabelRenderer
                 }
             }
 
+            var commandText = (string)null;
+
+            if (IsJsonObject(commands))
+            {
+                commandText = ApplySettings(commands, settings);
+            }
+            else
+            {
+                commandText = JoinLines(commands);
+            }
+
             using (var printer = new ZPLPrinter(licenseOwner, licenseKey))
             {
                 printer.AntiAlias = settings.GetAntiAlias();
@@ -87,17 +98,6 @@ internal sealed class LabelRenderer
                     {
                         Log.Error(StringLookup.Get(157800895) + ex.Message + StringLookup.Get(157800885) + ex.StackTrace);
                     }
-                }
-
-                var commandText = (string)null;
-
-                if (IsJsonObject(commands))
-                {
-                    commandText = ApplySettings(commands, settings);
-                }
-                else
-                {
-                    commandText = JoinLines(commands);
                 }
 
                 if (settings.GetOutputMode() == StringLookup.Get(157800544))
@@ -274,20 +274,20 @@ internal sealed class LabelRenderer
         {
             var values = (Hashtable)DataParser.Parse(json);
 
-            try { settings.SetDpi(Convert.ToSingle(values[StringLookup.Get(157801046)])); } catch { }
-            try { settings.SetLabelWidth(Convert.ToSingle(values[StringLookup.Get(157801056)])); } catch { }
-            try { settings.SetForceLabelWidth(Convert.ToBoolean(values[StringLookup.Get(157801075)])); } catch { }
-            try { settings.SetLabelHeight(Convert.ToSingle(values[StringLookup.Get(157800969)])); } catch { }
-            try { settings.SetForceLabelHeight(Convert.ToBoolean(values[StringLookup.Get(157800987)])); } catch { }
-            try { settings.SetRibbonColor(Convert.ToString(values[StringLookup.Get(157801008)])); } catch { }
-            try { settings.SetLabelBackColor(Convert.ToString(values[StringLookup.Get(157801154)])); } catch { }
-            try { settings.SetAntiAlias(Convert.ToBoolean(values[StringLookup.Get(157801170)])); } catch { }
-            try { settings.SetOutputMode(Convert.ToString(values[StringLookup.Get(157801186)])); } catch { }
-            try { settings.SetOutputPath(Convert.ToString(values[StringLookup.Get(157801201)])); } catch { }
-            try { settings.SetRenderFormat(Convert.ToString(values[StringLookup.Get(157801088)])); } catch { }
-            try { settings.SetPrinterName(Convert.ToString(values[StringLookup.Get(157801107)])); } catch { }
-            try { settings.SetCompressionQuality(Convert.ToInt32(values[StringLookup.Get(157801121)])); } catch { }
-            try { settings.SetCodePage(Convert.ToInt32(values[StringLookup.Get(157801144)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801046))) settings.SetDpi(Convert.ToSingle(values[StringLookup.Get(157801046)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801056))) settings.SetLabelWidth(Convert.ToSingle(values[StringLookup.Get(157801056)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801075))) settings.SetForceLabelWidth(Convert.ToBoolean(values[StringLookup.Get(157801075)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157800969))) settings.SetLabelHeight(Convert.ToSingle(values[StringLookup.Get(157800969)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157800987))) settings.SetForceLabelHeight(Convert.ToBoolean(values[StringLookup.Get(157800987)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801008))) settings.SetRibbonColor(Convert.ToString(values[StringLookup.Get(157801008)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801154))) settings.SetLabelBackColor(Convert.ToString(values[StringLookup.Get(157801154)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801170))) settings.SetAntiAlias(Convert.ToBoolean(values[StringLookup.Get(157801170)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801186))) settings.SetOutputMode(Convert.ToString(values[StringLookup.Get(157801186)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801201))) settings.SetOutputPath(Convert.ToString(values[StringLookup.Get(157801201)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801088))) settings.SetRenderFormat(Convert.ToString(values[StringLookup.Get(157801088)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801107))) settings.SetPrinterName(Convert.ToString(values[StringLookup.Get(157801107)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801121))) settings.SetCompressionQuality(Convert.ToInt32(values[StringLookup.Get(157801121)])); } catch { }
+            try { if (values.ContainsKey(StringLookup.Get(157801144))) settings.SetCodePage(Convert.ToInt32(values[StringLookup.Get(157801144)])); } catch { }
 
             try
             {
@@ -302,8 +302,9 @@ internal sealed class LabelRenderer
                         : zpl);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error("Fail while reading the commands of the JSON data: " + ex.Message);
             }
         }
         catch (Exception)

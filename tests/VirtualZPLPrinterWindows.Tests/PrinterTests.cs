@@ -65,14 +65,14 @@ public class PrinterTests : IDisposable
     }
 
     [Fact]
-    public void JsonWrappedJobAppliesItsSettingsAndBase64Commands()
+    public void JsonWrappedJobAppliesItsSettingsKeepsTheOthersAndDecodesBase64Commands()
     {
         string printer = Path.Combine(Path.GetTempPath(), "zplprinter-spool", "Json" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(printer);
         string commands = Convert.ToBase64String(Encoding.ASCII.GetBytes("^XA^FDOne^FS^XZ\n^XA^FDTwo^FS^XZ"));
-        LabelPrintService.PrintZpl("{\"OutputPrinterName\": \"" + Path.GetFileName(printer) + "\", \"ParserEncoding\": 850, \"Encoded\": true, \"Commands\": \"" + commands + "\"}");
+        LabelPrintService.PrintZpl("{\"OutputPrinterName\": \"" + Path.GetFileName(printer) + "\", \"Dpi\": 300, \"Encoded\": true, \"Commands\": \"" + commands + "\"}");
 
-        Assert.Equal(2, Directory.GetFiles(printer).Length);
+        Assert.Equal(new[] { 1200, 1200 }, Directory.GetFiles(printer).Select(PngWidth));
         Assert.Empty(WaitForPages(0));
         Directory.Delete(printer, true);
     }
