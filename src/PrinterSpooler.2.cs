@@ -137,9 +137,9 @@ internal sealed partial class PrinterSpooler
 			DesiredAccess = AccessRights.ServerAdminister
 		};
 		// Opens the local server's port monitor with administer access, for example
-		// "\\.\XcvMonitor Local Port". A failure throws before the try block, so no close is
+		// ",XcvMonitor Local Port". A failure throws before the try block, so no close is
 		// attempted on a handle that never opened.
-		if (!OpenPrinter(@"\\.\" + monitorName, out IntPtr handle, ref defaults))
+		if (!OpenPrinter("," + monitorName, out IntPtr handle, ref defaults))
 		{
 			throw new Exception(@"Cannot configure Port " + monitorName + " - " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
 		}

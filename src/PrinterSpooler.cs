@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 internal sealed partial class PrinterSpooler
 {
     //Windows API Calls
-    [DllImport("winspool.drv", EntryPoint = "AddPrinter", CharSet = CharSet.Auto)]
+    [DllImport("winspool.drv", EntryPoint = "AddPrinter", CharSet = CharSet.Auto, SetLastError = true)]
     private static extern IntPtr AddPrinter(string? pName, uint Level, [In] ref PrinterConfig pPrinter);
 
     /// <summary>
@@ -23,7 +23,7 @@ internal sealed partial class PrinterSpooler
     [DllImport("winspool.drv", EntryPoint = "DeletePrinter")]
     private static extern bool DeletePrinter(IntPtr hPrinter);
 
-    [DllImport("winspool.drv", EntryPoint = "XcvDataW", CharSet = CharSet.Unicode)]
+    [DllImport("winspool.drv", EntryPoint = "XcvDataW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool XcvData(IntPtr hXcv, string pszDataName, IntPtr pInputData, uint cbInputData, out IntPtr pOutputData, uint cbOutputData, out uint pcbOutputNeeded, out uint pwdStatus);
 
     [DllImport("winspool.drv", EntryPoint = "EnumPortsA", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true)]
@@ -31,7 +31,7 @@ internal sealed partial class PrinterSpooler
 
     //Internal Funtions 
     internal static void DeleteLocalPort(PrinterInfo info) => RunXcvCommand(info, "DeletePort", StringDecoder.mj(2077640283));
-    internal static void DeleteRemotePort(PrinterInfo info) => RunXcvCommand(info, "RestartPort", StringDecoder.mj(2077640283));
+    internal static void DeleteRemotePort(PrinterInfo info) => RunXcvCommand(info, "DeletePort", StringDecoder.mj(2077640283));
 
     internal static void RunXcvCommand(PrinterInfo info, string Operation, string Name)
     {

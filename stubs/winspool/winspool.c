@@ -3,7 +3,8 @@
  * It holds the six functions that PrinterSpooler imports and keeps the spooler's printers and
  * ports in a text file: the path in the environment variable WINSPOOL_STATE, else
  * winspool-state.txt in the temp folder. One line a record: "port<TAB>name" or
- * "printer<TAB>name<TAB>port". Opening or deleting what is not there fails with the spooler's
+ * "printer<TAB>name<TAB>port". A port monitor is opened under the name ",XcvMonitor <monitor>";
+ * any other name is a printer. Opening or deleting what is not there fails with the spooler's
  * error codes (set in errno, which Mono hands to Marshal.GetLastWin32Error).
  * Mono marshals CharSet.Auto strings as UTF-8 here, CharSet.Unicode ones and the ByValTStr
  * fields of PrinterInfo/PortInfo as UTF-16. Built with gcc into libwinspool.drv.so.
@@ -160,7 +161,7 @@ int OpenPrinterW(const uint16_t *name, void **result, void *defaults)
     char text[NAME_LEN];
     from_utf16(name, NAME_LEN, text, sizeof text);
     load();
-    int is_monitor = strstr(text, "XcvMonitor ") != NULL;
+    int is_monitor = strstr(text, ",XcvMonitor ") != NULL;
     if (!is_monitor && find("printer", text) < 0) {
         errno = ERROR_INVALID_PRINTER_NAME;
         *result = NULL;

@@ -26,6 +26,15 @@ public class SpoolerTests
     }
 
     [Fact]
+    public void DeleteRemotePortRemovesThePort()
+    {
+        PrinterSpooler.AddPort(PrinterSpooler.CreatePortInfo("127.0.0.1:9102", 9102));
+        PrinterSpooler.DeleteRemotePort(PrinterSpooler.CreatePrinterInfo("127.0.0.1:9102", 9102));
+
+        Assert.Empty(File.ReadAllLines(state));
+    }
+
+    [Fact]
     public void RemovingAMissingPrinterThrowsWithTheSpoolerMessage()
     {
         var ex = Assert.Throws<Exception>(() => PrinterSpooler.RemovePrinter("No Such Printer"));
