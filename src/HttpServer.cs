@@ -105,7 +105,7 @@ internal sealed class HttpServer
         {
             var client = tcpClient.GetStream();
             int contentLen = 0;
-            var headers = new Dictionary<string, string>();
+            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             MemoryStream? contents = null;
 
             var reqLine = GetNextLine(client);
@@ -142,10 +142,10 @@ internal sealed class HttpServer
                         if (sep > 0)
                         {
                             var name = line.Substring(0, sep);
-                            if ((sep + 1) < line.Length - 1)
+                            if ((sep + 1) < line.Length)
                             {
                                 string value = line.Substring(sep + 1);
-                                headers.Add(name, value);
+                                headers[name] = value;
                             }
                         }
                     }
@@ -229,8 +229,10 @@ internal sealed class HttpServer
             client.Close();
             tcpClient.Close();
         }
-        catch
+        catch (Exception ex)
         {
+            Serilog.Log.Error($"Web server exception: {ex.Message}");
+            tcpClient.Close();
         }
     }
 
@@ -261,6 +263,6 @@ internal sealed class HttpServer
                 data.Add((byte)c);
         }
 
-        return Encoding.ASCII.GetString(data.ToArray());
+        return Encoding.UTF8.GetString(data.ToArray());
     }
 }

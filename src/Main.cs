@@ -94,7 +94,7 @@ sealed class WebServer
                         NetworkStream stream = client.GetStream();
 
                         int contentLength = 0;
-                        var headers = new Dictionary<string, string>();
+                        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                         MemoryStream body = null;
                         byte[] firstLineBytes = ReadLineBytes(stream);
                         string firstLine = Encoding.UTF8.GetString(firstLineBytes);
@@ -123,8 +123,8 @@ sealed class WebServer
                                     if (separatorIndex > 0)
                                     {
                                         string headerName = line.Substring(0, separatorIndex);
-                                        if (separatorIndex + 1 < line.Length - 1)
-                                            headers.Add(headerName, line.Substring(separatorIndex + 1));
+                                        if (separatorIndex + 1 < line.Length)
+                                            headers[headerName] = line.Substring(separatorIndex + 1);
                                     }
 
                                 }
@@ -215,7 +215,11 @@ sealed class WebServer
                         client.Close();
 
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        Serilog.Log.Error(StringDecoder.mj(2077292192) + ex.Message);
+                        client.Close();
+                    }
 
                 });
 
