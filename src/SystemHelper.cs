@@ -42,7 +42,7 @@ internal sealed class SystemHelper
     //Opens a file, folder or address with the shell
     public static void OpenTarget(string target)
     {
-        Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
     }
 
     public static int GetFreePort()
@@ -51,8 +51,8 @@ internal sealed class SystemHelper
         {
             // Binding to port 0 lets the system pick an unused UDP port, read back from the bound
             // endpoint; any failure returns 0.
-            UdpClient client = new UdpClient(0, AddressFamily.InterNetwork);
-            return ((IPEndPoint)client.Client.LocalEndPoint).Port;
+            using (UdpClient client = new UdpClient(0, AddressFamily.InterNetwork))
+                return ((IPEndPoint)client.Client.LocalEndPoint).Port;
         }
         catch
         {
