@@ -34,6 +34,19 @@ namespace VirtualZPLPrinterMacOS
                     }
                 }
 
+                #region Process ZPL commands
+                string cleanZplCommands = null;
+
+                if (IsJsonPayload(zplCommands))
+                {
+                    cleanZplCommands = ProcessPayloadReceivedCommands(zplCommands, settings);
+                }
+                else
+                {
+                    cleanZplCommands = ClearReceivedCommands(zplCommands);
+                }
+                #endregion
+
                 using (Neodynamic.SDK.ZPLPrinter.ZPLPrinter zplPrinter = new Neodynamic.SDK.ZPLPrinter.ZPLPrinter(licenseId, licenseKey))
                 {
                     zplPrinter.AntiAlias = settings.Antialias;
@@ -92,19 +105,6 @@ namespace VirtualZPLPrinterMacOS
                         {
                             Serilog.Log.Error($"On loading custom graphics: {ex.Message} - {ex.StackTrace}");
                         }
-                    }
-                    #endregion
-
-                    #region Process ZPL commands
-                    string cleanZplCommands = null;
-
-                    if (IsJsonPayload(zplCommands))
-                    {
-                        cleanZplCommands = ProcessPayloadReceivedCommands(zplCommands, settings);
-                    }
-                    else
-                    {
-                        cleanZplCommands = ClearReceivedCommands(zplCommands);
                     }
                     #endregion
 
@@ -258,20 +258,20 @@ namespace VirtualZPLPrinterMacOS
                 Hashtable jsonPayload = (Hashtable)JSON.JsonDecode(zplCommands);
                 #region get params and apply to Settings
 
-                try { settings.Dpi = Convert.ToSingle(jsonPayload["dpi"]); } catch { }
-                try { settings.LabelWidth = Convert.ToSingle(jsonPayload["labelWidth"]); } catch { }
-                try { settings.ForceLabelWidth = Convert.ToBoolean(jsonPayload["forceLabelWidth"]); } catch { }
-                try { settings.LabelHeight = Convert.ToSingle(jsonPayload["labelHeight"]); } catch { }
-                try { settings.ForceLabelHeight = Convert.ToBoolean(jsonPayload["forceLabelHeight"]); } catch { }
-                try { settings.RibbonColor = Convert.ToString(jsonPayload["ribbonColor"]); } catch { }
-                try { settings.BackColor = Convert.ToString(jsonPayload["backColor"]); } catch { }
-                try { settings.Antialias = Convert.ToBoolean(jsonPayload["antialias"]); } catch { }
-                try { settings.Action = Convert.ToString(jsonPayload["action"]); } catch { }
-                try { settings.FileFolder = Convert.ToString(jsonPayload["fileFolder"]); } catch { }
-                try { settings.FileFormat = Convert.ToString(jsonPayload["fileFormat"]); } catch { }
-                try { settings.PrintTo = Convert.ToString(jsonPayload["printTo"]); } catch { }
-                try { settings.CompressionQuality = Convert.ToInt32(jsonPayload["compressionQuality"]); } catch { }
-                try { settings.CmdEncoding = Convert.ToInt32(jsonPayload["zplCommandsCodePage"]); } catch { }
+                try { if (jsonPayload.ContainsKey("dpi")) settings.Dpi = Convert.ToSingle(jsonPayload["dpi"]); } catch { }
+                try { if (jsonPayload.ContainsKey("labelWidth")) settings.LabelWidth = Convert.ToSingle(jsonPayload["labelWidth"]); } catch { }
+                try { if (jsonPayload.ContainsKey("forceLabelWidth")) settings.ForceLabelWidth = Convert.ToBoolean(jsonPayload["forceLabelWidth"]); } catch { }
+                try { if (jsonPayload.ContainsKey("labelHeight")) settings.LabelHeight = Convert.ToSingle(jsonPayload["labelHeight"]); } catch { }
+                try { if (jsonPayload.ContainsKey("forceLabelHeight")) settings.ForceLabelHeight = Convert.ToBoolean(jsonPayload["forceLabelHeight"]); } catch { }
+                try { if (jsonPayload.ContainsKey("ribbonColor")) settings.RibbonColor = Convert.ToString(jsonPayload["ribbonColor"]); } catch { }
+                try { if (jsonPayload.ContainsKey("backColor")) settings.BackColor = Convert.ToString(jsonPayload["backColor"]); } catch { }
+                try { if (jsonPayload.ContainsKey("antialias")) settings.Antialias = Convert.ToBoolean(jsonPayload["antialias"]); } catch { }
+                try { if (jsonPayload.ContainsKey("action")) settings.Action = Convert.ToString(jsonPayload["action"]); } catch { }
+                try { if (jsonPayload.ContainsKey("fileFolder")) settings.FileFolder = Convert.ToString(jsonPayload["fileFolder"]); } catch { }
+                try { if (jsonPayload.ContainsKey("fileFormat")) settings.FileFormat = Convert.ToString(jsonPayload["fileFormat"]); } catch { }
+                try { if (jsonPayload.ContainsKey("printTo")) settings.PrintTo = Convert.ToString(jsonPayload["printTo"]); } catch { }
+                try { if (jsonPayload.ContainsKey("compressionQuality")) settings.CompressionQuality = Convert.ToInt32(jsonPayload["compressionQuality"]); } catch { }
+                try { if (jsonPayload.ContainsKey("zplCommandsCodePage")) settings.CmdEncoding = Convert.ToInt32(jsonPayload["zplCommandsCodePage"]); } catch { }
 
                 try
                 {
@@ -282,7 +282,10 @@ namespace VirtualZPLPrinterMacOS
                         return ClearReceivedCommands(isZplEncoded ? Encoding.GetEncoding(settings.CmdEncoding).GetString(Convert.FromBase64String(jsonZplCommands)) : jsonZplCommands);
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Log.Error($"On JSON payload: Error on reading the ZPL commands: {ex.Message}");
+                }
                 #endregion
             }
             catch (Exception)

@@ -141,7 +141,7 @@ namespace VirtualZPLPrinterMacOS
               "action": "writetofile", "fileFolder": "{Documents}/label_{Ticks}",
               "fileFormat": "PNG", "compressionQuality": 100, "printTo": "Default"
             }</pre>
-            <p>A key left out is taken as empty, so name every setting the job needs.
+            <p>A key left out keeps its saved setting.
             An action other than <code>writetofile</code> prints the labels as PDF to the printer
             named by <code>printTo</code>.</p>
             <h2>Output file names</h2>

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -73,13 +74,13 @@ public class DispatchTests : IDisposable
     }
 
     [Fact]
-    public void JsonPayloadAppliesItsSettingsAndBase64Commands()
+    public void JsonPayloadAppliesItsSettingsKeepsTheOthersAndDecodesBase64Commands()
     {
         string commands = Convert.ToBase64String(Encoding.ASCII.GetBytes("^XA^FDHi^FS^XZ"));
-        SendRaw("{\"action\": \"writetofile\", \"fileFormat\": \"PDF\", \"fileFolder\": \"{Documents}/json/job\", \"isZplCommandsBase64\": true, \"zplCommands\": \"" + commands + "\"}\n");
+        SendRaw("{\"dpi\": 300, \"fileFolder\": \"{Documents}/json/job\", \"isZplCommandsBase64\": true, \"zplCommands\": \"" + commands + "\"}\n");
 
-        string[] files = WaitForFiles(Path.Combine(home, "Documents", "json"), "job.pdf", 1);
-        Assert.StartsWith("%PDF", File.ReadAllText(Assert.Single(files)));
+        string[] files = WaitForFiles(Path.Combine(home, "Documents", "json"), "job.png", 1);
+        Assert.Equal(4 * 300, BinaryPrimitives.ReadInt32BigEndian(File.ReadAllBytes(Assert.Single(files)).AsSpan(16)));
     }
 
     [Fact]
