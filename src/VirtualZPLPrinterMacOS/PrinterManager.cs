@@ -12,7 +12,7 @@ namespace VirtualZPLPrinterMacOS
             {
                 CUPS.AddPrinter(MainProgram.NAME, port.ToString());
             }
-            else if (printerPort != $"socket://127.0.0.1:{port}")
+            else if (printerPort != port.ToString())
             {
                 CUPS.UpdatePrinter(MainProgram.NAME, port.ToString());
             }

@@ -340,7 +340,7 @@ internal class CUPS
                     {
                         int i = data.Data.IndexOf("socket://127.0.0.1:");
                         if (i > 0)
-                            printerPort = data.Data.Substring(i);
+                            printerPort = data.Data.Substring(i + "socket://127.0.0.1:".Length);
                     }
                 };
                 process.Start();
@@ -867,7 +867,11 @@ internal class Dispatch
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error("On Set Fonts: " + ex.Message);
+                return 500;
+            }
 
             s.Save();
         }
@@ -980,7 +984,11 @@ internal class Dispatch
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error("On Set Graphics: " + ex.Message);
+                return 500;
+            }
 
             s.Save();
         }
