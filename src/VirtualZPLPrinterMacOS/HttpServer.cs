@@ -34,6 +34,8 @@ namespace VirtualZPLPrinterMacOS
         /// </summary>
         public bool Start(int port)
         {
+            if (port != 0 && port == Port)
+                return true;
             TcpListener listener = new TcpListener(IPAddress.Any, port);
             try
             {

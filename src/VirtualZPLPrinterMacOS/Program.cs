@@ -545,8 +545,9 @@ internal class Dispatch
             {
                 try
                 {
+                    if (!httpServer.Start(settings.Port))
+                        throw new Exception($"port {settings.Port} cannot be opened");
                     PrinterManager.ConfigurePrinterPort(settings.Port);
-                    httpServer.Start(settings.Port);
                     Serilog.Log.Information($"Printer port changed to {settings.Port}");
                     return 200;
                 }

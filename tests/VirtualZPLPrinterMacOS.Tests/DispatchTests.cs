@@ -106,11 +106,17 @@ public class DispatchTests : IDisposable
     }
 
     [Fact]
-    public void SetSettingsSavesTheValuesAndNeedsTheLabelSize()
+    public void SetSettingsSavesTheValuesNeedsTheLabelSizeAndRefusesABusyPort()
     {
-        Assert.Equal(200, Send($"setsettings?Port={Port}&Dpi=300&LabelWidth=3&ForceLabelWidth=true&LabelHeight=2&ForceLabelHeight=false&RibbonColor=%23112233&BackColor=%23fefefe&Antialias=true&CmdEncoding=1252").Status);
+        string query = "&Dpi=300&LabelWidth=3&ForceLabelWidth=true&LabelHeight=2&ForceLabelHeight=false&RibbonColor=%23112233&BackColor=%23fefefe&Antialias=true&CmdEncoding=1252";
+        Assert.Equal(200, Send($"setsettings?Port={Port}" + query).Status);
         Settings s = Settings.FromFile();
         Assert.Equal((300f, 3f, true, 2f, "#112233", "#fefefe", true, 1252), (s.Dpi, s.LabelWidth, s.ForceLabelWidth, s.LabelHeight, s.RibbonColor, s.BackColor, s.Antialias, s.CmdEncoding));
+
+        var busy = new TcpListener(System.Net.IPAddress.Any, 0);
+        busy.Start();
+        Assert.Equal(500, Send($"setsettings?Port={((System.Net.IPEndPoint)busy.LocalEndpoint).Port}" + query).Status);
+        busy.Stop();
 
         Assert.Equal(400, Send("setsettings?LabelWidth=3&LabelHeight=2").Status);
         Assert.Equal(400, Send("setsettings?Dpi=300&LabelHeight=2").Status);
