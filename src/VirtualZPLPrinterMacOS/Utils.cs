@@ -22,7 +22,7 @@ namespace VirtualZPLPrinterMacOS
 
         public static void OpenURL(string url)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
 
         public static string CleanFileName(string fileName)
