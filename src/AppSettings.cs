@@ -11,153 +11,152 @@ using System.Security.Cryptography;
 /// <summary>
 /// Holds the emulator settings, which are loaded from and saved to a per-user JSON file. It also
 /// provides the log, debug and error folders and a hashed machine id that can be read from or
-/// written to a shared file. Several accessor names differ from the fields they read, so
-/// ToHashtable and FromHashtable must keep pairing the same getter and setter with each key.
+/// written to a shared file.
 /// </summary>
 internal sealed class AppSettings
 {
 
-    private int _networkDevicePort;
-    private bool _useCalibration = false;
-    private bool _useCorrection = false;
-    private bool _isVisible = false;
+    private int _port;
+    private bool _forceLabelWidth = false;
+    private bool _forceLabelHeight = false;
+    private bool _antiAlias = false;
 
     /// <summary>
     /// These defaults apply only when Load builds a fresh instance. A settings file with missing
     /// keys yields 0, false or empty values instead.
     /// </summary>
-    private float _printerDpiFromSgdResult = 203;
-    private float _documentWidthFromBitmap = 4;
-    private float _documentHeightFromBitmap = 6;
+    private float _dpi = 203;
+    private float _labelWidth = 4;
+    private float _labelHeight = 6;
 
-    private string _networkDeviceModeHandling = NetworkDeviceModeHandling.INDEPENDENT_THREAD;
-    private string _internetConnectionHandling = InternetConnectionHandling.REUSE_SINGLE_CONNECTION;
+    private string _labelBackColor = NetworkDeviceModeHandling.INDEPENDENT_THREAD;
+    private string _ribbonColor = InternetConnectionHandling.REUSE_SINGLE_CONNECTION;
 
-    private string _defaultPrinterName = "Zebra Barcode Printer";
-    private string _virtualPrinterName = "VirtualZPLPrinter";
-    private int _setFontDefaultThresholdPercent = 100;
-    private int _setFontDefaultHeightInDots = 850;
-    private string _servicePassword = string.Empty;
-    private string _versionFromService = string.Empty;
-    private string _idFromService = string.Empty;
-    private string _checkinIntervalFromService = "30";
+    private string _action = "Zebra Barcode Printer";
+    private string _fileFormat = "VirtualZPLPrinter";
+    private int _compressionQuality = 100;
+    private int _cmdEncoding = 850;
+    private string _fileFolder = string.Empty;
+    private string _jsonCustomFonts = string.Empty;
+    private string _jsonCustomGraphics = string.Empty;
+    private string _printTo = "30";
     #region Public Accessors
-    public int GetScreenIndex()
+    public int GetPort()
     {
-        return _networkDevicePort;
+        return _port;
     }
-    public void SetScreenIndex(int value)
+    public void SetPort(int value)
     {
-        _networkDevicePort = value;
-    }
-
-    public float GetWidth()
-    {
-        return _printerDpiFromSgdResult;
-    }
-    public void SetWidth(float value)
-    {
-        _printerDpiFromSgdResult = value;
+        _port = value;
     }
 
-    public float GetSpacing()
+    public float GetDpi()
     {
-        return _documentWidthFromBitmap;
+        return _dpi;
     }
-    public void SetSpacing(float value)
+    public void SetDpi(float value)
     {
-        _documentWidthFromBitmap = value;
-    }
-
-    public float GetMargin()
-    {
-        return _documentHeightFromBitmap;
-    }
-    public void SetMargin(float value)
-    {
-        _documentHeightFromBitmap = value;
+        _dpi = value;
     }
 
-    public bool GetIsEnabled()
+    public float GetLabelWidth()
     {
-        return _useCalibration;
+        return _labelWidth;
     }
-    public void SetIsEnabled(bool value)
+    public void SetLabelWidth(float value)
     {
-        _useCalibration = value;
-    }
-
-    public bool GetIsLocked()
-    {
-        return _useCorrection;
-    }
-    public void SetIsLocked(bool value)
-    {
-        _useCorrection = value;
+        _labelWidth = value;
     }
 
-    public string GetServerUrl()
+    public float GetLabelHeight()
     {
-        return _internetConnectionHandling;
+        return _labelHeight;
     }
-    public void SetServerUrl(string value)
+    public void SetLabelHeight(float value)
     {
-        _internetConnectionHandling = value;
-    }
-
-    public string GetApiKey()
-    {
-        return _networkDeviceModeHandling;
-    }
-    public void SetApiKey(string value)
-    {
-        _networkDeviceModeHandling = value;
+        _labelHeight = value;
     }
 
-    public bool GetIsVisible()
+    public bool GetForceLabelWidth()
     {
-        return _isVisible;
+        return _forceLabelWidth;
     }
-    public void SetIsVisible(bool value)
+    public void SetForceLabelWidth(bool value)
     {
-        _isVisible = value;
-    }
-
-    public string GetTitle()
-    {
-        return _defaultPrinterName;
-    }
-    public void SetTitle(string value)
-    {
-        _defaultPrinterName = value;
+        _forceLabelWidth = value;
     }
 
-    public string GetFooter()
+    public bool GetForceLabelHeight()
     {
-        return _virtualPrinterName;
+        return _forceLabelHeight;
     }
-    public void SetFooter(string value)
+    public void SetForceLabelHeight(bool value)
     {
-        _virtualPrinterName = value;
+        _forceLabelHeight = value;
     }
 
-    public int GetRefreshInterval()
+    public string GetRibbonColor()
     {
-        return _setFontDefaultThresholdPercent;
+        return _ribbonColor;
     }
-    public void SetRefreshInterval(int value)
+    public void SetRibbonColor(string value)
+    {
+        _ribbonColor = value;
+    }
+
+    public string GetLabelBackColor()
+    {
+        return _labelBackColor;
+    }
+    public void SetLabelBackColor(string value)
+    {
+        _labelBackColor = value;
+    }
+
+    public bool GetAntiAlias()
+    {
+        return _antiAlias;
+    }
+    public void SetAntiAlias(bool value)
+    {
+        _antiAlias = value;
+    }
+
+    public string GetAction()
+    {
+        return _action;
+    }
+    public void SetAction(string value)
+    {
+        _action = value;
+    }
+
+    public string GetFileFormat()
+    {
+        return _fileFormat;
+    }
+    public void SetFileFormat(string value)
+    {
+        _fileFormat = value;
+    }
+
+    public int GetCompressionQuality()
+    {
+        return _compressionQuality;
+    }
+    public void SetCompressionQuality(int value)
     {
         // Values below 1 are clamped, so 0 or -5 are stored as 1.
-        _setFontDefaultThresholdPercent = value < 1 ? 1 : value;
+        _compressionQuality = value < 1 ? 1 : value;
     }
 
-    public int GetTimeoutMs()
+    public int GetCmdEncoding()
     {
-        return _setFontDefaultHeightInDots;
+        return _cmdEncoding;
     }
-    public void SetTimeoutMs(int value)
+    public void SetCmdEncoding(int value)
     {
-        _setFontDefaultHeightInDots = value;
+        _cmdEncoding = value;
     }
 
     /// <summary>
@@ -165,43 +164,43 @@ internal sealed class AppSettings
     /// uses this getter, saving after such a load writes that default to the file instead of the
     /// empty string.
     /// </summary>
-    public string GetDisplayName()
+    public string GetFileFolder()
     {
-        if (!string.IsNullOrWhiteSpace(_servicePassword))
-            return _servicePassword;
+        if (!string.IsNullOrWhiteSpace(_fileFolder))
+            return _fileFolder;
         else
             return "ZPL_password";
     }
-    public void SetDisplayName(string value)
+    public void SetFileFolder(string value)
     {
-        _servicePassword = value;
+        _fileFolder = value;
     }
 
-    public string GetNotes()
+    public string GetJsonCustomFonts()
     {
-        return _versionFromService;
+        return _jsonCustomFonts;
     }
-    public void SetNotes(string value)
+    public void SetJsonCustomFonts(string value)
     {
-        _versionFromService = value;
-    }
-
-    public string GetTag()
-    {
-        return _idFromService;
-    }
-    public void SetTag(string value)
-    {
-        _idFromService = value;
+        _jsonCustomFonts = value;
     }
 
-    public string GetSignature()
+    public string GetJsonCustomGraphics()
     {
-        return _checkinIntervalFromService;
+        return _jsonCustomGraphics;
     }
-    public void SetSignature(string value)
+    public void SetJsonCustomGraphics(string value)
     {
-        _checkinIntervalFromService = value;
+        _jsonCustomGraphics = value;
+    }
+
+    public string GetPrintTo()
+    {
+        return _printTo;
+    }
+    public void SetPrintTo(string value)
+    {
+        _printTo = value;
     }
 
     /// <summary>
@@ -527,23 +526,23 @@ internal sealed class AppSettings
     public static Hashtable ToHashtable(AppSettings appSet)
     {
         Hashtable jData = new Hashtable();
-        jData[SettingsNames.NETWORK_DEVICE_PORT] = appSet.GetScreenIndex();
-        jData[SettingsNames.PRINTER_DPI_FROM_SGD_RESULT] = appSet.GetWidth();
-        jData[SettingsNames.DOCUMENT_WIDTH_FROM_BITMAP] = appSet.GetSpacing();
-        jData[SettingsNames.USE_CALIBRATION] = appSet.GetIsEnabled();
-        jData[SettingsNames.DOCUMENT_HEIGHT_FROM_BITMAP] = appSet.GetMargin();
-        jData[SettingsNames.USE_CORRECTION] = appSet.GetIsLocked();
-        jData[SettingsNames.INTERNET_CONNECTION_HANDLING] = appSet.GetServerUrl();
-        jData[SettingsNames.NETWORK_DEVICE_MODE_HANDLING] = appSet.GetApiKey();
-        jData[SettingsNames.IS_VISIBLE] = appSet.GetIsVisible();
-        jData[SettingsNames.DEFAULT_PRINTER_NAME] = appSet.GetTitle();
-        jData[SettingsNames.SERVICE_PASSWORD] = appSet.GetDisplayName();
-        jData[SettingsNames.VIRTUAL_PRINTER_NAME] = appSet.GetFooter();
-        jData[SettingsNames.CHECKIN_INTERVAL_FROM_SERICE] = appSet.GetSignature();
-        jData[SettingsNames.SET_FONT_DEFAULT_THRESHOLD_PERCENT] = appSet.GetRefreshInterval();
-        jData[SettingsNames.VERSION_FROM_SERVICE] = appSet.GetNotes();
-        jData[SettingsNames.ID_FROM_SERVICE] = appSet.GetTag();
-        jData[SettingsNames.SET_FONT_DEFAULT_HEIGHT_IN_DOTS] = appSet.GetTimeoutMs();
+        jData[SettingsNames.PORT] = appSet.GetPort();
+        jData[SettingsNames.DPI] = appSet.GetDpi();
+        jData[SettingsNames.LABEL_WIDTH] = appSet.GetLabelWidth();
+        jData[SettingsNames.FORCE_LABEL_WIDTH] = appSet.GetForceLabelWidth();
+        jData[SettingsNames.LABEL_HEIGHT] = appSet.GetLabelHeight();
+        jData[SettingsNames.FORCE_LABEL_HEIGHT] = appSet.GetForceLabelHeight();
+        jData[SettingsNames.RIBBON_COLOR] = appSet.GetRibbonColor();
+        jData[SettingsNames.BACK_COLOR] = appSet.GetLabelBackColor();
+        jData[SettingsNames.ANTIALIAS] = appSet.GetAntiAlias();
+        jData[SettingsNames.ACTION] = appSet.GetAction();
+        jData[SettingsNames.FILE_FOLDER] = appSet.GetFileFolder();
+        jData[SettingsNames.FILE_FORMAT] = appSet.GetFileFormat();
+        jData[SettingsNames.PRINT_TO] = appSet.GetPrintTo();
+        jData[SettingsNames.COMPRESSION_QUALITY] = appSet.GetCompressionQuality();
+        jData[SettingsNames.JSON_CUSTOM_FONTS] = appSet.GetJsonCustomFonts();
+        jData[SettingsNames.JSON_CUSTOM_GRAPHICS] = appSet.GetJsonCustomGraphics();
+        jData[SettingsNames.CMD_ENCODING] = appSet.GetCmdEncoding();
         return jData;
     }
 
@@ -558,91 +557,91 @@ internal sealed class AppSettings
         AppSettings applicationSettings = new AppSettings();
         try
         {
-            applicationSettings.SetScreenIndex(System.Convert.ToInt32(jData[SettingsNames.NETWORK_DEVICE_PORT]));
+            applicationSettings.SetPort(System.Convert.ToInt32(jData[SettingsNames.PORT]));
         } 
         catch
         {}
         
         try
         {
-            applicationSettings.SetWidth(System.Convert.ToSingle(jData[SettingsNames.PRINTER_DPI_FROM_SGD_RESULT]));
+            applicationSettings.SetDpi(System.Convert.ToSingle(jData[SettingsNames.DPI]));
         }
         catch
         {}
 
         try
         {
-            applicationSettings.SetSpacing(System.Convert.ToSingle(jData[SettingsNames.DOCUMENT_WIDTH_FROM_BITMAP]));
+            applicationSettings.SetLabelWidth(System.Convert.ToSingle(jData[SettingsNames.LABEL_WIDTH]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetIsEnabled(System.Convert.ToBoolean(jData[SettingsNames.USE_CALIBRATION]));
+            applicationSettings.SetForceLabelWidth(System.Convert.ToBoolean(jData[SettingsNames.FORCE_LABEL_WIDTH]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetMargin(System.Convert.ToSingle(jData[SettingsNames.DOCUMENT_HEIGHT_FROM_BITMAP]));
+            applicationSettings.SetLabelHeight(System.Convert.ToSingle(jData[SettingsNames.LABEL_HEIGHT]));
         }
         catch
         {}
 
         try
         {
-            applicationSettings.SetIsLocked(System.Convert.ToBoolean(jData[SettingsNames.USE_CORRECTION]));
+            applicationSettings.SetForceLabelHeight(System.Convert.ToBoolean(jData[SettingsNames.FORCE_LABEL_HEIGHT]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetServerUrl(System.Convert.ToString(jData[SettingsNames.INTERNET_CONNECTION_HANDLING]));
+            applicationSettings.SetRibbonColor(System.Convert.ToString(jData[SettingsNames.RIBBON_COLOR]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetApiKey(System.Convert.ToString(jData[SettingsNames.NETWORK_DEVICE_MODE_HANDLING]));
+            applicationSettings.SetLabelBackColor(System.Convert.ToString(jData[SettingsNames.BACK_COLOR]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetIsVisible(System.Convert.ToBoolean(jData[SettingsNames.IS_VISIBLE]));
+            applicationSettings.SetAntiAlias(System.Convert.ToBoolean(jData[SettingsNames.ANTIALIAS]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetTitle(System.Convert.ToString(jData[SettingsNames.DEFAULT_PRINTER_NAME]));
+            applicationSettings.SetAction(System.Convert.ToString(jData[SettingsNames.ACTION]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetDisplayName(System.Convert.ToString(jData[SettingsNames.SERVICE_PASSWORD]));
+            applicationSettings.SetFileFolder(System.Convert.ToString(jData[SettingsNames.FILE_FOLDER]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetFooter(System.Convert.ToString(jData[SettingsNames.VIRTUAL_PRINTER_NAME]));
+            applicationSettings.SetFileFormat(System.Convert.ToString(jData[SettingsNames.FILE_FORMAT]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetSignature(System.Convert.ToString(jData[SettingsNames.CHECKIN_INTERVAL_FROM_SERICE]));
+            applicationSettings.SetPrintTo(System.Convert.ToString(jData[SettingsNames.PRINT_TO]));
         }
         catch
         { }
@@ -650,28 +649,28 @@ internal sealed class AppSettings
         try
         {
             // A missing or zero value converts to 0 and is then raised to 1 by the setter.
-            applicationSettings.SetRefreshInterval(System.Convert.ToInt32(jData[SettingsNames.SET_FONT_DEFAULT_THRESHOLD_PERCENT]));
+            applicationSettings.SetCompressionQuality(System.Convert.ToInt32(jData[SettingsNames.COMPRESSION_QUALITY]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetNotes(System.Convert.ToString(jData[SettingsNames.VERSION_FROM_SERVICE]));
+            applicationSettings.SetJsonCustomFonts(System.Convert.ToString(jData[SettingsNames.JSON_CUSTOM_FONTS]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetTag(System.Convert.ToString(jData[SettingsNames.ID_FROM_SERVICE]));
+            applicationSettings.SetJsonCustomGraphics(System.Convert.ToString(jData[SettingsNames.JSON_CUSTOM_GRAPHICS]));
         }
         catch
         { }
 
         try
         {
-            applicationSettings.SetTimeoutMs(System.Convert.ToInt32(jData[SettingsNames.SET_FONT_DEFAULT_HEIGHT_IN_DOTS]));
+            applicationSettings.SetCmdEncoding(System.Convert.ToInt32(jData[SettingsNames.CMD_ENCODING]));
         }
         catch
         { }

@@ -10,23 +10,23 @@ internal static class Constants
 /// </summary>
 internal static class SettingsNames
 {
-    internal const string NETWORK_DEVICE_PORT = "Port";
-    internal const string PRINTER_DPI_FROM_SGD_RESULT = "Dpi";
-    internal const string DOCUMENT_WIDTH_FROM_BITMAP = "LabelWidth";
-    internal const string USE_CALIBRATION = "ForceLabelWidth";
-    internal const string DOCUMENT_HEIGHT_FROM_BITMAP = "LabelHeight";
-    internal const string USE_CORRECTION = "ForceLabelHeight";
-    internal const string INTERNET_CONNECTION_HANDLING = "RibbonColor";
-    internal const string NETWORK_DEVICE_MODE_HANDLING = "BackColor";
-    internal const string IS_VISIBLE = "Antialias";
-    internal const string DEFAULT_PRINTER_NAME = "Action";
-    internal const string SERVICE_PASSWORD = "FileFolder";
-    internal const string VIRTUAL_PRINTER_NAME = "FileFormat";
-    internal const string CHECKIN_INTERVAL_FROM_SERICE = "PrintTo";
-    internal const string SET_FONT_DEFAULT_THRESHOLD_PERCENT = "CompressionQuality";
-    internal const string VERSION_FROM_SERVICE = "JsonCustomFonts";
-    internal const string ID_FROM_SERVICE = "JsonCustomGraphics";
-    internal const string SET_FONT_DEFAULT_HEIGHT_IN_DOTS = "CmdEncoding";
+    internal const string PORT = "Port";
+    internal const string DPI = "Dpi";
+    internal const string LABEL_WIDTH = "LabelWidth";
+    internal const string FORCE_LABEL_WIDTH = "ForceLabelWidth";
+    internal const string LABEL_HEIGHT = "LabelHeight";
+    internal const string FORCE_LABEL_HEIGHT = "ForceLabelHeight";
+    internal const string RIBBON_COLOR = "RibbonColor";
+    internal const string BACK_COLOR = "BackColor";
+    internal const string ANTIALIAS = "Antialias";
+    internal const string ACTION = "Action";
+    internal const string FILE_FOLDER = "FileFolder";
+    internal const string FILE_FORMAT = "FileFormat";
+    internal const string PRINT_TO = "PrintTo";
+    internal const string COMPRESSION_QUALITY = "CompressionQuality";
+    internal const string JSON_CUSTOM_FONTS = "JsonCustomFonts";
+    internal const string JSON_CUSTOM_GRAPHICS = "JsonCustomGraphics";
+    internal const string CMD_ENCODING = "CmdEncoding";
 }
 
 /// <summary>The default label back colour.</summary>

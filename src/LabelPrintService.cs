@@ -36,24 +36,24 @@ internal sealed class LabelPrintService
 
             using var zplPrinter = new Neodynamic.SDK.ZPLPrinter.ZPLPrinter(licenseOwner, licenseKey);
 
-            zplPrinter.AntiAlias = appConfig.GetIsVisible();
-            zplPrinter.Dpi = appConfig.GetWidth();
-            zplPrinter.ForceLabelHeight = appConfig.GetIsLocked();
-            zplPrinter.ForceLabelWidth = appConfig.GetIsEnabled();
-            zplPrinter.LabelBackColor = appConfig.GetApiKey();
-            zplPrinter.LabelHeight = appConfig.GetMargin() * zplPrinter.Dpi;
-            zplPrinter.LabelWidth = appConfig.GetSpacing() * zplPrinter.Dpi;
-            zplPrinter.RibbonColor =  appConfig.GetServerUrl();
-            zplPrinter.CompressionQuality = appConfig.GetRefreshInterval();
+            zplPrinter.AntiAlias = appConfig.GetAntiAlias();
+            zplPrinter.Dpi = appConfig.GetDpi();
+            zplPrinter.ForceLabelHeight = appConfig.GetForceLabelHeight();
+            zplPrinter.ForceLabelWidth = appConfig.GetForceLabelWidth();
+            zplPrinter.LabelBackColor = appConfig.GetLabelBackColor();
+            zplPrinter.LabelHeight = appConfig.GetLabelHeight() * zplPrinter.Dpi;
+            zplPrinter.LabelWidth = appConfig.GetLabelWidth() * zplPrinter.Dpi;
+            zplPrinter.RibbonColor =  appConfig.GetRibbonColor();
+            zplPrinter.CompressionQuality = appConfig.GetCompressionQuality();
 
 
             //register fonts
-            if (!string.IsNullOrWhiteSpace(appConfig.GetNotes()))
+            if (!string.IsNullOrWhiteSpace(appConfig.GetJsonCustomFonts()))
             {
                 try
                 {
                     var fontsPath = AppSettings.GetBackupDirectory();
-                    var fontsArray = (ArrayList)JSON.JsonDecode(appConfig.GetNotes());
+                    var fontsArray = (ArrayList)JSON.JsonDecode(appConfig.GetJsonCustomFonts());
                     foreach (Hashtable font in fontsArray)
                     {
                         var fileName = SystemHelper.SanitizeFileName(font["FileName"].ToString());
@@ -69,12 +69,12 @@ internal sealed class LabelPrintService
             }
 
             //register graphics
-            if (!string.IsNullOrWhiteSpace(appConfig.GetTag()))
+            if (!string.IsNullOrWhiteSpace(appConfig.GetJsonCustomGraphics()))
             {
                 try
                 {
                     var graphicsPath = AppSettings.GetReportDirectory();
-                    var graphicsArray = (ArrayList)JSON.JsonDecode(appConfig.GetTag());
+                    var graphicsArray = (ArrayList)JSON.JsonDecode(appConfig.GetJsonCustomGraphics());
                     foreach (Hashtable gg in graphicsArray)
                     {
                         var fileName = SystemHelper.SanitizeFileName(gg["FileName"].ToString());
@@ -89,14 +89,14 @@ internal sealed class LabelPrintService
                 }
             }
 
-            if(appConfig.GetTitle() == StringDecoder.Decode(2077291310))
+            if(appConfig.GetAction() == StringDecoder.Decode(2077291310))
             {
-                zplPrinter.RenderOutputFormat = (RenderOutputFormat)Enum.Parse(typeof(RenderOutputFormat), appConfig.GetFooter());
-                var imgs = zplPrinter.ProcessCommands(zplCmds, Encoding.GetEncoding(appConfig.GetTimeoutMs()), false);
+                zplPrinter.RenderOutputFormat = (RenderOutputFormat)Enum.Parse(typeof(RenderOutputFormat), appConfig.GetFileFormat());
+                var imgs = zplPrinter.ProcessCommands(zplCmds, Encoding.GetEncoding(appConfig.GetCmdEncoding()), false);
 
                 if (imgs != null && imgs.Count > 0)
                 {
-                    var imgFileName = appConfig.GetDisplayName();
+                    var imgFileName = appConfig.GetFileFolder();
                     try
                     {
                         var outputPath = SystemHelper.BuildOutputPath(imgFileName);
@@ -148,7 +148,7 @@ internal sealed class LabelPrintService
             else
             {
                 zplPrinter.RenderOutputFormat = RenderOutputFormat.Emf;
-                var imgs = zplPrinter.ProcessCommands(zplCmds, Encoding.GetEncoding(appConfig.GetTimeoutMs()), false);
+                var imgs = zplPrinter.ProcessCommands(zplCmds, Encoding.GetEncoding(appConfig.GetCmdEncoding()), false);
 
                 if (imgs != null && imgs.Count > 0)
                 {
@@ -156,13 +156,13 @@ internal sealed class LabelPrintService
                     {
                         //check if exists Printer is installed and accesible to send print job
                         string[] localPrinters = Neodynamic.SDK.ZPLPrinter.Printing.Utils.GetInstalledPrinters();
-                        var printerName = appConfig.GetSignature();
+                        var printerName = appConfig.GetPrintTo();
                         if (printerName != StringDecoder.Decode(2077290586))
                         {
                             var chkPrinter = false;
                             foreach (var pn in localPrinters)
                             {
-                                if (appConfig.GetSignature() == pn)
+                                if (appConfig.GetPrintTo() == pn)
                                 {
                                     chkPrinter = true;
                                     break;
@@ -235,98 +235,98 @@ internal sealed class LabelPrintService
             try
             {
                 if (zplCmdsDataParams.ContainsKey("Dpi"))
-                    config.SetWidth(Convert.ToSingle(zplCmdsDataParams["Dpi"]));
+                    config.SetDpi(Convert.ToSingle(zplCmdsDataParams["Dpi"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("LabelWidth"))
-                    config.SetSpacing(Convert.ToSingle(zplCmdsDataParams["LabelWidth"]));
+                    config.SetLabelWidth(Convert.ToSingle(zplCmdsDataParams["LabelWidth"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("ForceLabelWidth"))
-                    config.SetIsEnabled(Convert.ToBoolean(zplCmdsDataParams["ForceLabelWidth"]));
+                    config.SetForceLabelWidth(Convert.ToBoolean(zplCmdsDataParams["ForceLabelWidth"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("LabelHeight"))
-                    config.SetMargin(Convert.ToSingle(zplCmdsDataParams["LabelHeight"]));
+                    config.SetLabelHeight(Convert.ToSingle(zplCmdsDataParams["LabelHeight"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("ForceLabelHeight"))
-                    config.SetIsLocked(Convert.ToBoolean(zplCmdsDataParams["ForceLabelHeight"]));
+                    config.SetForceLabelHeight(Convert.ToBoolean(zplCmdsDataParams["ForceLabelHeight"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("LabelBackColor"))
-                    config.SetApiKey(Convert.ToString(zplCmdsDataParams["LabelBackColor"]));
+                    config.SetLabelBackColor(Convert.ToString(zplCmdsDataParams["LabelBackColor"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("RibbonColor"))
-                    config.SetServerUrl(Convert.ToString(zplCmdsDataParams["RibbonColor"]));
+                    config.SetRibbonColor(Convert.ToString(zplCmdsDataParams["RibbonColor"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("AntiAlias"))
-                    config.SetIsVisible(Convert.ToBoolean(zplCmdsDataParams["AntiAlias"]));
+                    config.SetAntiAlias(Convert.ToBoolean(zplCmdsDataParams["AntiAlias"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey(StringDecoder.Decode(2077290912)))
-                    config.SetTitle(Convert.ToString(zplCmdsDataParams[StringDecoder.Decode(2077290912)]));
+                    config.SetAction(Convert.ToString(zplCmdsDataParams[StringDecoder.Decode(2077290912)]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("CompressionQuality"))
-                    config.SetRefreshInterval(Convert.ToInt32(zplCmdsDataParams["CompressionQuality"]));
+                    config.SetCompressionQuality(Convert.ToInt32(zplCmdsDataParams["CompressionQuality"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("ParserEncoding"))
-                    config.SetTimeoutMs(Convert.ToInt32(zplCmdsDataParams["ParserEncoding"]));
+                    config.SetCmdEncoding(Convert.ToInt32(zplCmdsDataParams["ParserEncoding"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("OutputImageFilename"))
-                    config.SetDisplayName(Convert.ToString(zplCmdsDataParams["OutputImageFilename"]));
+                    config.SetFileFolder(Convert.ToString(zplCmdsDataParams["OutputImageFilename"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("OutputImageFormat"))
-                    config.SetFooter(Convert.ToString(zplCmdsDataParams["OutputImageFormat"]));
+                    config.SetFileFormat(Convert.ToString(zplCmdsDataParams["OutputImageFormat"]));
             }
             catch { }
 
             try
             {
                 if (zplCmdsDataParams.ContainsKey("OutputPrinterName"))
-                    config.SetSignature(Convert.ToString(zplCmdsDataParams["OutputPrinterName"]));
+                    config.SetPrintTo(Convert.ToString(zplCmdsDataParams["OutputPrinterName"]));
             }
             catch { }
 
@@ -336,7 +336,7 @@ internal sealed class LabelPrintService
                 var encodedCmds = zplCmdsDataParams["Commands"].ToString();
                 if (!string.IsNullOrWhiteSpace(encodedCmds))
                 {
-                    var decodedCmds = encode ? Encoding.GetEncoding(config.GetTimeoutMs()).GetString(Convert.FromBase64String(encodedCmds)) : encodedCmds;
+                    var decodedCmds = encode ? Encoding.GetEncoding(config.GetCmdEncoding()).GetString(Convert.FromBase64String(encodedCmds)) : encodedCmds;
                     var cleanedCmds = JoinLines(decodedCmds);
                     return cleanedCmds;
                 }

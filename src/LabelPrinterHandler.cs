@@ -30,7 +30,7 @@ internal sealed class LabelPrinterHandler
         Encoding encoding = Encoding.UTF8;
         if (data[0] != (byte)'{' || data[data.Length - 1] != (byte)'}')
         {
-            try { encoding = Encoding.GetEncoding(AppSettings.Load().GetTimeoutMs()); }
+            try { encoding = Encoding.GetEncoding(AppSettings.Load().GetCmdEncoding()); }
             catch { }
         }
 

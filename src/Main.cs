@@ -195,7 +195,7 @@ sealed class WebServer
                                 encoding = Encoding.UTF8;
                             else
                             {
-                                try { encoding = Encoding.GetEncoding((AppSettings.Load()).GetTimeoutMs()); }
+                                try { encoding = Encoding.GetEncoding((AppSettings.Load()).GetCmdEncoding()); }
                                 catch { encoding = Encoding.UTF8; }
                             }
 
@@ -530,9 +530,9 @@ public sealed class TrayForm : Form
         try
         {
             var _sc = AppSettings.Load();
-            if (_sc.GetScreenIndex() > 0)
+            if (_sc.GetPort() > 0)
             {
-                MessageBox.Show($"{StringDecoder.mj(2077291641)}{_sc.GetScreenIndex()}", 
+                MessageBox.Show($"{StringDecoder.mj(2077291641)}{_sc.GetPort()}", 
                     Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else
@@ -578,9 +578,9 @@ public sealed class TrayForm : Form
         try
         {
             var _sc = AppSettings.Load();
-            if (_sc.GetScreenIndex() > 0)
+            if (_sc.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetScreenIndex()}{StringDecoder.mj(2077291824)}");
+                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetPort()}{StringDecoder.mj(2077291824)}");
             }
             else
                 throw new System.Exception(StringDecoder.mj(2077291622));
@@ -597,9 +597,9 @@ public sealed class TrayForm : Form
         try
         {
             var _sc = AppSettings.Load();
-            if (_sc.GetScreenIndex() > 0)
+            if (_sc.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetScreenIndex()}{StringDecoder.mj(2077291903)}");
+                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetPort()}{StringDecoder.mj(2077291903)}");
             }
             else
                 throw new System.Exception(StringDecoder.mj(2077291622));
@@ -633,9 +633,9 @@ public sealed class TrayForm : Form
         try
         {
             var _sc = AppSettings.Load();
-            if (_sc.GetScreenIndex() > 0)
+            if (_sc.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetScreenIndex()}{StringDecoder.mj(2077291927)}");
+                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetPort()}{StringDecoder.mj(2077291927)}");
             }
             else
                 throw new System.Exception(StringDecoder.mj(2077291622));

@@ -34,15 +34,15 @@ static partial class Program
                 var param = args[0].Substring(1);
                 if (param == StringDecoder.Decode(2077294300) || param == StringDecoder.Decode(2077294280))
                 {
-                    SystemHelper.OpenTarget(StringDecoder.Decode(2077291720) + appConfig.GetScreenIndex() + StringDecoder.Decode(2077291824));
+                    SystemHelper.OpenTarget(StringDecoder.Decode(2077291720) + appConfig.GetPort() + StringDecoder.Decode(2077291824));
                 }
                 else if (param == StringDecoder.Decode(2077294446))
                 {
-                    SystemHelper.OpenTarget(StringDecoder.Decode(2077291720) + appConfig.GetScreenIndex() + StringDecoder.Decode(2077291903));
+                    SystemHelper.OpenTarget(StringDecoder.Decode(2077291720) + appConfig.GetPort() + StringDecoder.Decode(2077291903));
                 }
                 else if (param == StringDecoder.Decode(2077294408))
                 {
-                    SystemHelper.OpenTarget(StringDecoder.Decode(2077291720) + appConfig.GetScreenIndex() + StringDecoder.Decode(2077291927));
+                    SystemHelper.OpenTarget(StringDecoder.Decode(2077291720) + appConfig.GetPort() + StringDecoder.Decode(2077291927));
                 }
                 else if (param == StringDecoder.Decode(2077290183))
                 {
@@ -50,7 +50,7 @@ static partial class Program
                 }
                 else if (param == "p" || param == "port")
                 {
-                    MessageBox.Show($"Port: {appConfig.GetScreenIndex()}");
+                    MessageBox.Show($"Port: {appConfig.GetPort()}");
                 }
 
                 return;
@@ -77,14 +77,14 @@ static partial class Program
 
         try
         {
-            var printerHandler = new LabelPrinterHandler(appConfig.GetScreenIndex());
-            if (printerHandler.Router.GetPort() != appConfig.GetScreenIndex())
+            var printerHandler = new LabelPrinterHandler(appConfig.GetPort());
+            if (printerHandler.Router.GetPort() != appConfig.GetPort())
             {
-                appConfig.SetScreenIndex(printerHandler.Router.GetPort());
+                appConfig.SetPort(printerHandler.Router.GetPort());
                 appConfig.Save();
             }
 
-            var serviceUrl = ServiceHost.BuildUrl(appConfig.GetScreenIndex());
+            var serviceUrl = ServiceHost.BuildUrl(appConfig.GetPort());
             ServiceHost.Start(serviceUrl);
         }
         catch (Exception ex)

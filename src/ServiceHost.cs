@@ -25,7 +25,7 @@ internal static class ServiceHost
     /// </summary>
     internal static void HandleCommand()
     {
-        int port = AppSettings.Load().GetScreenIndex();
+        int port = AppSettings.Load().GetPort();
         string url = BuildUrl(port);
         var portInfo = PrinterSpooler.CreatePortInfo(url, port);
 

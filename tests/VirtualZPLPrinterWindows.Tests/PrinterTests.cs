@@ -95,10 +95,10 @@ public class PrinterTests : IDisposable
     public void SettingsKeepTheirValuesUnderTheSettingsKeys()
     {
         var settings = AppSettings.Load();
-        settings.SetScreenIndex(9123);
-        settings.SetSpacing(3.5f);
-        settings.SetTitle("writetofile");
-        settings.SetRefreshInterval(0);
+        settings.SetPort(9123);
+        settings.SetLabelWidth(3.5f);
+        settings.SetAction("writetofile");
+        settings.SetCompressionQuality(0);
         settings.Save();
 
         var table = AppSettings.ToHashtable(AppSettings.Load());

@@ -16,7 +16,7 @@ public class SpoolerTests
     public void HandleCommandInstallsOnePrinterOnOnePortForTheSavedAddress()
     {
         var settings = AppSettings.Load();
-        settings.SetScreenIndex(9101);
+        settings.SetPort(9101);
         settings.Save();
 
         ServiceHost.HandleCommand();
