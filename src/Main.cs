@@ -44,11 +44,11 @@ sealed class WebServer
 
     public WebServer()
     {
-        this.statusCodeToStatusTextBy[200] = StringDecoder.mj(2077292157);
-        this.statusCodeToStatusTextBy[301] = StringDecoder.mj(2077292150);
-        this.statusCodeToStatusTextBy[400] = StringDecoder.mj(2077292126);
-        this.statusCodeToStatusTextBy[403] = StringDecoder.mj(2077292096);
-        this.statusCodeToStatusTextBy[404] = StringDecoder.mj(2077292208);
+        this.statusCodeToStatusTextBy[200] = StringDecoder.Decode(2077292157);
+        this.statusCodeToStatusTextBy[301] = StringDecoder.Decode(2077292150);
+        this.statusCodeToStatusTextBy[400] = StringDecoder.Decode(2077292126);
+        this.statusCodeToStatusTextBy[403] = StringDecoder.Decode(2077292096);
+        this.statusCodeToStatusTextBy[404] = StringDecoder.Decode(2077292208);
     }
     public int GetPort()
     {
@@ -103,7 +103,7 @@ sealed class WebServer
 
                         if (!string.IsNullOrWhiteSpace(firstLine))
                         {
-                            if (firstLine.StartsWith(StringDecoder.mj(2077292280)) || firstLine.StartsWith(StringDecoder.mj(2077292275)))
+                            if (firstLine.StartsWith(StringDecoder.Decode(2077292280)) || firstLine.StartsWith(StringDecoder.Decode(2077292275)))
                             {
                                 isHttpRequest = true;
 
@@ -129,8 +129,8 @@ sealed class WebServer
 
                                 }
 
-                                if (headers.ContainsKey(StringDecoder.mj(2077292271)))
-                                    contentLength = int.Parse(headers[StringDecoder.mj(2077292271)].Trim());
+                                if (headers.ContainsKey(StringDecoder.Decode(2077292271)))
+                                    contentLength = int.Parse(headers[StringDecoder.Decode(2077292271)].Trim());
 
                                 if (contentLength > 0)
                                 {
@@ -150,26 +150,26 @@ sealed class WebServer
 
                                 var exchange = new HttpExchange(path, queryString);
 
-                                if (path == StringDecoder.mj(2077294403) || path == StringDecoder.mj(2077294514))
+                                if (path == StringDecoder.Decode(2077294403) || path == StringDecoder.Decode(2077294514))
                                 {
                                     exchange.SetBody(body);
-                                    if (headers.ContainsKey(StringDecoder.mj(2077292954)))
-                                        exchange.GetHeaders().Add(StringDecoder.mj(2077292954), headers[StringDecoder.mj(2077292954)]);
+                                    if (headers.ContainsKey(StringDecoder.Decode(2077292954)))
+                                        exchange.GetHeaders().Add(StringDecoder.Decode(2077292954), headers[StringDecoder.Decode(2077292954)]);
                                 }
 
-                                exchange.SetHeader(StringDecoder.mj(2077292244), StringDecoder.mj(2077292344));
+                                exchange.SetHeader(StringDecoder.Decode(2077292244), StringDecoder.Decode(2077292344));
 
                                 int statusCode = this.requestHandlerBy.ContainsKey(path) ? this.requestHandlerBy[path](exchange) : 404;
 
-                                WriteString(StringDecoder.mj(2077292343) + statusCode + StringDecoder.mj(2077292327) 
-                                    + this.statusCodeToStatusTextBy[statusCode] + StringDecoder.mj(2077292036), stream);
-                                WriteString(StringDecoder.mj(2077292319) + Program.AppName + StringDecoder.mj(2077292036), stream);
-                                exchange.SetHeader(StringDecoder.mj(2077292271), exchange.GetOutput().Length.ToString());
+                                WriteString(StringDecoder.Decode(2077292343) + statusCode + StringDecoder.Decode(2077292327) 
+                                    + this.statusCodeToStatusTextBy[statusCode] + StringDecoder.Decode(2077292036), stream);
+                                WriteString(StringDecoder.Decode(2077292319) + Program.AppName + StringDecoder.Decode(2077292036), stream);
+                                exchange.SetHeader(StringDecoder.Decode(2077292271), exchange.GetOutput().Length.ToString());
 
                                 for (int i = 0; i < exchange.GetHeaders().Count; i++)
-                                    WriteString(exchange.GetHeaders().GetKey(i) + StringDecoder.mj(2077292302) + exchange.GetHeaders().Get(i) + StringDecoder.mj(2077292036), stream);
+                                    WriteString(exchange.GetHeaders().GetKey(i) + StringDecoder.Decode(2077292302) + exchange.GetHeaders().Get(i) + StringDecoder.Decode(2077292036), stream);
 
-                                WriteString(StringDecoder.mj(2077292036), stream);
+                                WriteString(StringDecoder.Decode(2077292036), stream);
 
                                 try { stream.Write(exchange.GetOutput().GetBuffer(), 0, (int)exchange.GetOutput().Length); }
                                 catch { }
@@ -217,7 +217,7 @@ sealed class WebServer
                     }
                     catch (Exception ex)
                     {
-                        Serilog.Log.Error(StringDecoder.mj(2077292192) + ex.Message);
+                        Serilog.Log.Error(StringDecoder.Decode(2077292192) + ex.Message);
                         client.Close();
                     }
 
@@ -229,7 +229,7 @@ sealed class WebServer
                 {
                     if (!this.shouldStop)
                     {
-                        string message = StringDecoder.mj(2077292192) + ex.Message;
+                        string message = StringDecoder.Decode(2077292192) + ex.Message;
                         Serilog.Log.Error(message);
                     }
                 }
@@ -367,7 +367,7 @@ sealed class HttpExchange
 
     public void WriteLine(string data)
     {
-        this.Write(data + StringDecoder.mj(2077292036));
+        this.Write(data + StringDecoder.Decode(2077292036));
     }
 
 }
@@ -437,7 +437,7 @@ static partial class AssemblyResolver
             if (entries != null) { return; }
 
             Dictionary<string, AssemblyEntry> dictionary = new Dictionary<string, AssemblyEntry>(1, StringComparer.Ordinal);
-            var value = StringDecoder.mj(2077640603);
+            var value = StringDecoder.Decode(2077640603);
             const char separator = ':';
             const char valuesSeparator = '|';
             var parts = value.Split(separator);
@@ -495,28 +495,28 @@ public sealed class TrayForm : Form
         this.ShowInTaskbar = false;
         this.WindowState = FormWindowState.Minimized;
 
-        this.notifyIcon.Text = this.Text = StringDecoder.mj(2077292530);
+        this.notifyIcon.Text = this.Text = StringDecoder.Decode(2077292530);
 
         this.notifyIcon.Visible = true;
         StatusNotifier.SetIcon(this.notifyIcon);
 
         var mnu_contextmenu = new ContextMenuStrip();
-        mnu_contextmenu.Items.Add(StringDecoder.mj(2077292507), null, this.OnStatusClick);
-        mnu_contextmenu.Items.Add(StringDecoder.mj(2077292492), null, null);
+        mnu_contextmenu.Items.Add(StringDecoder.Decode(2077292507), null, this.OnStatusClick);
+        mnu_contextmenu.Items.Add(StringDecoder.Decode(2077292492), null, null);
 
         var _sc = new AppSettings();
         if (string.IsNullOrWhiteSpace(_sc.ReadConfigText()))
         {
-            mnu_contextmenu.Items.Add(StringDecoder.mj(2077292484), null, this.OnActivateClick);
-            mnu_contextmenu.Items.Add(StringDecoder.mj(2077292492), null, null);
+            mnu_contextmenu.Items.Add(StringDecoder.Decode(2077292484), null, this.OnActivateClick);
+            mnu_contextmenu.Items.Add(StringDecoder.Decode(2077292492), null, null);
         }
 
-        mnu_contextmenu.Items.Add(StringDecoder.mj(2077291561), null, this.OnThirdPageClick);
-        mnu_contextmenu.Items.Add(StringDecoder.mj(2077291556), null, this.OnSecondPageClick);
-        mnu_contextmenu.Items.Add(StringDecoder.mj(2077291551), null, this.OnFirstPageClick);
-        mnu_contextmenu.Items.Add(StringDecoder.mj(2077292492), null, null);
+        mnu_contextmenu.Items.Add(StringDecoder.Decode(2077291561), null, this.OnThirdPageClick);
+        mnu_contextmenu.Items.Add(StringDecoder.Decode(2077291556), null, this.OnSecondPageClick);
+        mnu_contextmenu.Items.Add(StringDecoder.Decode(2077291551), null, this.OnFirstPageClick);
+        mnu_contextmenu.Items.Add(StringDecoder.Decode(2077292492), null, null);
 
-        mnu_contextmenu.Items.Add(StringDecoder.mj(2077291534), null, this.OnExitClick);
+        mnu_contextmenu.Items.Add(StringDecoder.Decode(2077291534), null, this.OnExitClick);
         this.notifyIcon.ContextMenuStrip = mnu_contextmenu;
 
         this.Resize += this.OnFormResize;
@@ -532,15 +532,15 @@ public sealed class TrayForm : Form
             var _sc = AppSettings.Load();
             if (_sc.GetPort() > 0)
             {
-                MessageBox.Show($"{StringDecoder.mj(2077291641)}{_sc.GetPort()}", 
+                MessageBox.Show($"{StringDecoder.Decode(2077291641)}{_sc.GetPort()}", 
                     Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else
-                throw new Exception(StringDecoder.mj(2077291622));
+                throw new Exception(StringDecoder.Decode(2077291622));
         }
         catch(Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.mj(2077291708) + Program.AppName + StringDecoder.mj(2077291685) + ex.Message,
+            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291708) + Program.AppName + StringDecoder.Decode(2077291685) + ex.Message,
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -548,10 +548,10 @@ public sealed class TrayForm : Form
     private void OnExitClick(object sender, EventArgs e)
     {
         DialogResult result;
-        if ((result = MessageBox.Show(StringDecoder.mj(2077291648), Program.AppName,
+        if ((result = MessageBox.Show(StringDecoder.Decode(2077291648), Program.AppName,
             MessageBoxButtons.YesNo, MessageBoxIcon.Question)) == DialogResult.Yes)
         {
-            Serilog.Log.Information(StringDecoder.mj(2077291749));
+            Serilog.Log.Information(StringDecoder.Decode(2077291749));
             this.notifyIcon.Visible = false;
             Application.Exit();
             Environment.Exit(0);
@@ -580,14 +580,14 @@ public sealed class TrayForm : Form
             var _sc = AppSettings.Load();
             if (_sc.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetPort()}{StringDecoder.mj(2077291824)}");
+                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{_sc.GetPort()}{StringDecoder.Decode(2077291824)}");
             }
             else
-                throw new System.Exception(StringDecoder.mj(2077291622));
+                throw new System.Exception(StringDecoder.Decode(2077291622));
         }
         catch (System.Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.mj(2077291808) + ex.Message, 
+            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291808) + ex.Message, 
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -599,15 +599,15 @@ public sealed class TrayForm : Form
             var _sc = AppSettings.Load();
             if (_sc.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetPort()}{StringDecoder.mj(2077291903)}");
+                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{_sc.GetPort()}{StringDecoder.Decode(2077291903)}");
             }
             else
-                throw new System.Exception(StringDecoder.mj(2077291622));
+                throw new System.Exception(StringDecoder.Decode(2077291622));
 
         }
         catch (System.Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.mj(2077291883) + ex.Message, 
+            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291883) + ex.Message, 
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -617,13 +617,13 @@ public sealed class TrayForm : Form
         try
         {
             var _sc = new AppSettings();
-            string url = $"{EntryCatalog.PrimaryLabel}{StringDecoder.mj(2077293219)}{_sc.ComputeMachineId()}";
+            string url = $"{EntryCatalog.PrimaryLabel}{StringDecoder.Decode(2077293219)}{_sc.ComputeMachineId()}";
 
             SystemHelper.OpenTarget(url);
         }
         catch (System.Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.mj(2077291846) + ex.Message, 
+            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291846) + ex.Message, 
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -635,14 +635,14 @@ public sealed class TrayForm : Form
             var _sc = AppSettings.Load();
             if (_sc.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.mj(2077291720)}{_sc.GetPort()}{StringDecoder.mj(2077291927)}");
+                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{_sc.GetPort()}{StringDecoder.Decode(2077291927)}");
             }
             else
-                throw new System.Exception(StringDecoder.mj(2077291622));
+                throw new System.Exception(StringDecoder.Decode(2077291622));
         }
         catch (System.Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.mj(2077291907) + ex.Message, 
+            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291907) + ex.Message, 
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -664,15 +664,15 @@ public sealed class TrayForm : Form
         this.SuspendLayout();
 
         this.notifyIcon.BalloonTipIcon = ToolTipIcon.Info;
-        this.notifyIcon.Icon = (System.Drawing.Icon)resources.GetObject(StringDecoder.mj(2077291976));
+        this.notifyIcon.Icon = (System.Drawing.Icon)resources.GetObject(StringDecoder.Decode(2077291976));
         this.notifyIcon.Visible = true;
 
         this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
         this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 
         this.ClientSize = new System.Drawing.Size(284, 211);
-        this.Name = StringDecoder.mj(2077291058);
-        this.Text = StringDecoder.mj(2077291041);
+        this.Name = StringDecoder.Decode(2077291058);
+        this.Text = StringDecoder.Decode(2077291041);
 
         this.ResumeLayout(false);
     }

@@ -30,8 +30,8 @@ internal sealed partial class PrinterSpooler
     private static extern int EnumPorts(string? pName, int Level, IntPtr lpbPorts, int cbBuf, ref int pcbNeeded, ref int pcReturned);
 
     //Internal Funtions 
-    internal static void DeleteLocalPort(PrinterInfo info) => RunXcvCommand(info, "DeletePort", StringDecoder.mj(2077640283));
-    internal static void DeleteRemotePort(PrinterInfo info) => RunXcvCommand(info, "DeletePort", StringDecoder.mj(2077640283));
+    internal static void DeleteLocalPort(PrinterInfo info) => RunXcvCommand(info, "DeletePort", StringDecoder.Decode(2077640283));
+    internal static void DeleteRemotePort(PrinterInfo info) => RunXcvCommand(info, "DeletePort", StringDecoder.Decode(2077640283));
 
     internal static void RunXcvCommand(PrinterInfo info, string Operation, string Name)
     {
@@ -80,8 +80,8 @@ internal sealed partial class PrinterSpooler
             PortNumber = (uint)portNumber,
             Attributes = 0u,
             PrinterName = printerName,
-            PrintProcessor = StringDecoder.mj(2077640501),
-            DataType = StringDecoder.mj(2077640501),
+            PrintProcessor = StringDecoder.Decode(2077640501),
+            DataType = StringDecoder.Decode(2077640501),
             Location = string.Empty,
             CurrentJobs = 0u,
             AveragePpm = 1u};                
@@ -95,9 +95,9 @@ internal sealed partial class PrinterSpooler
         config.PrinterName = printerName;
         config.ShareName = string.Empty;
         config.PortName = portName;
-        config.DriverName = StringDecoder.mj(2077640485);
+        config.DriverName = StringDecoder.Decode(2077640485);
         config.Comment = string.Empty;
-        config.Location = StringDecoder.mj(2077640463);
+        config.Location = StringDecoder.Decode(2077640463);
         config.DevMode = none;
         config.SepFile = string.Empty;
         config.PrintProcessor = "WinPrint";
@@ -111,7 +111,7 @@ internal sealed partial class PrinterSpooler
         // machine.
         IntPtr hPrinter = AddPrinter(null, 2u, ref config);
         if (hPrinter == IntPtr.Zero)
-            throw new Exception(StringDecoder.mj(2077291014) + printerName + "\" " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
+            throw new Exception(StringDecoder.Decode(2077291014) + printerName + "\" " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
 
         // AddPrinter hands back an open handle; only the new queue is needed, so it is closed at
         // once.
@@ -125,7 +125,7 @@ internal sealed partial class PrinterSpooler
         // Full access is requested because DeletePrinter needs it; a failed open throws, while a
         // failed delete only returns false.
         if (!OpenPrinter(printerName, out IntPtr hPrinter, ref pd))
-            throw new Exception(StringDecoder.mj(2077640637) + printerName + "\" " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
+            throw new Exception(StringDecoder.Decode(2077640637) + printerName + "\" " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
 
         try
         {

@@ -81,13 +81,13 @@ internal sealed class SystemHelper
             now,
             now.Year,
             now.Month,
-            now.Day.ToString(StringDecoder.mj(2077641166)),
-            now.Hour.ToString(StringDecoder.mj(2077641159)),
+            now.Day.ToString(StringDecoder.Decode(2077641166)),
+            now.Hour.ToString(StringDecoder.Decode(2077641159)),
             now.Minute,
             now.Second,
             now.Ticks.ToString(),
             new Random().Next(1000, 10000),
-            Guid.NewGuid().ToString(StringDecoder.mj(2077291370)).Substring(0, 8),
+            Guid.NewGuid().ToString(StringDecoder.Decode(2077291370)).Substring(0, 8),
             Environment.UserName,
             Environment.MachineName);
 
@@ -96,22 +96,22 @@ internal sealed class SystemHelper
         {
             // A marker sequence is swapped out before formatting and restored afterwards so the
             // formatter leaves it alone, then both slash kinds become the platform separator.
-            string path = Smart.Format(template.Replace(StringDecoder.mj(2077294074), StringDecoder.mj(2077294066)), values)
-                .Replace(StringDecoder.mj(2077294066), StringDecoder.mj(2077294074))
+            string path = Smart.Format(template.Replace(StringDecoder.Decode(2077294074), StringDecoder.Decode(2077294066)), values)
+                .Replace(StringDecoder.Decode(2077294066), StringDecoder.Decode(2077294074))
                 .Replace('\\', Path.DirectorySeparatorChar)
                 .Replace('/', Path.DirectorySeparatorChar);
 
             // Relative results are rejected so GetFullPath never resolves them against the working
             // directory.
             if (!Path.IsPathRooted(path))
-                throw new Exception(StringDecoder.mj(2077640240));
+                throw new Exception(StringDecoder.Decode(2077640240));
 
             result = Path.GetFullPath(path);
         }
         catch (Exception ex)
         {
             // Failures come back as a message string in place of a path, never as an exception.
-            result = StringDecoder.mj(2077640319) + ex.Message;
+            result = StringDecoder.Decode(2077640319) + ex.Message;
         }
 
         return result;

@@ -8,9 +8,4 @@ internal static class StringDecoder
     {
         return id.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
-
-    internal static string mj(int id)
-    {
-        return Decode(id);
-    }
 }
