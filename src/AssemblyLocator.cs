@@ -7,7 +7,7 @@ internal static class AssemblyLocator
     /// <summary>
     /// Returns the already loaded assembly with the given full name, or null.
     /// </summary>
-    internal static Assembly gi(string name)
+    internal static Assembly FindLoaded(string name)
     {
         return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == name);
     }
@@ -20,7 +20,7 @@ static partial class AssemblyResolver
         /// <summary>
         /// Returns the mapped assembly, loading it on first use.
         /// </summary>
-        internal Assembly ff()
+        internal Assembly GetAssembly()
         {
             if (this.assembly == null)
                 this.assembly = LoadAssembly(this.name);

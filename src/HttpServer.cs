@@ -10,16 +10,16 @@ internal sealed class HttpServer
 {
     private TcpListener? _listener;
     private bool _stop;
-    private Dictionary<string, ItemComparer> _files = new Dictionary<string, ItemComparer>();
-    private Dictionary<int, string> HttpResonses = new Dictionary<int, string>();
+    private Dictionary<string, ItemComparer> _routes = new Dictionary<string, ItemComparer>();
+    private Dictionary<int, string> _statusTexts = new Dictionary<int, string>();
 
     public HttpServer()
     {
-        HttpResonses[200] = "OK";
-        HttpResonses[301] = "Moved Permanently";
-        HttpResonses[400] = "Bad Request";
-        HttpResonses[403] = "Forbidden";
-        HttpResonses[404] = "Not Found";
+        _statusTexts[200] = "OK";
+        _statusTexts[301] = "Moved Permanently";
+        _statusTexts[400] = "Bad Request";
+        _statusTexts[403] = "Forbidden";
+        _statusTexts[404] = "Not Found";
     }
 
     public int GetPort()
@@ -30,7 +30,7 @@ internal sealed class HttpServer
         try { return ((System.Net.IPEndPoint)_listener.Server.LocalEndPoint!).Port; } catch { return 0; }
     }
 
-    public bool Start2(int port)
+    public bool Start(int port)
     {
         if (_listener != null)
             Stop();
@@ -67,14 +67,13 @@ internal sealed class HttpServer
         }
     }
 
-    public void AddRoute(string url, ItemComparer processMethod)
+    public void AddRoute(string url, ItemComparer handler)
     {
-        _files[url] = processMethod;
+        _routes[url] = handler;
     }
 
     private void Listen()
     {
-        string status;
         while (!_stop)
         {
             var t = new Thread(HandleConnection);
@@ -85,10 +84,8 @@ internal sealed class HttpServer
             }
             catch (Exception ex)
             {
-                status = $"Web server exception: {ex.Message}";
-
                 if (!_stop)
-                    Serilog.Log.Error(status);
+                    Serilog.Log.Error($"Web server exception: {ex.Message}");
             }
         }
 
@@ -110,12 +107,12 @@ internal sealed class HttpServer
 
             var reqLine = GetNextLine(client);
 
-            bool isGet = false;
+            bool isHttpRequest = false;
             if (!string.IsNullOrWhiteSpace(reqLine))
             {
                 if (reqLine.StartsWith("GET ") || reqLine.StartsWith("POST "))
                 {
-                    isGet = true;
+                    isHttpRequest = true;
                     var url = reqLine.Split(' ')[1].Substring(1);
 
                     int p = url.IndexOf('?');
@@ -187,9 +184,9 @@ internal sealed class HttpServer
 
                     request.SetHeader("callingFrom", "WebServer");
 
-                    int rStatus = _files.ContainsKey(url) ? _files[url].Invoke(request) : 404;
+                    int rStatus = _routes.ContainsKey(url) ? _routes[url].Invoke(request) : 404;
 
-                    Write($"HTTP/1.0 {rStatus} {HttpResonses[rStatus]}\r\n", client);
+                    Write($"HTTP/1.0 {rStatus} {_statusTexts[rStatus]}\r\n", client);
                     Write($"Server: {Program.AppIdentifier}\r\n", client);
                     request.SetHeader("Content-Length", request.GetOutput().Length.ToString());
 
@@ -210,7 +207,7 @@ internal sealed class HttpServer
             }
 
             // data that is not an HTTP request is printed as a raw label
-            if (!isGet)
+            if (!isHttpRequest)
             {
                 using (var reader = new StreamReader(client))
                 {

@@ -14,7 +14,7 @@ internal sealed class LabelPrinterHandler
         Router.AddRoute("data_in", OnDataIn);
         Router.AddRoute("file_in", OnFileIn);
 
-        if (!Router.Start2(port))
+        if (!Router.Start(port))
             throw new Exception($"Could not listen on port {port}");
 
         Log.Information($"Started printer server at port {Router.GetPort()}");

@@ -60,7 +60,7 @@ sealed class WebServer
         return 0;
     }
 
-    public bool Start2(int port)
+    public bool Start(int port)
     {
         if (this.socket != null)
             this.Stop();
@@ -423,7 +423,7 @@ static partial class AssemblyResolver
             AssemblyEntry entry;
             if (!entries.TryGetValue(name, out entry)) { return null; }
 
-            return entry.ff();
+            return entry.GetAssembly();
         }
         finally { isResolving = false; }
     }
@@ -474,7 +474,7 @@ static partial class AssemblyResolver
         /// </summary>
         private static Assembly LoadAssembly(string name)
         {
-            var assembly = AssemblyLocator.gi(name);
+            var assembly = AssemblyLocator.FindLoaded(name);
             if (assembly != null) { return assembly; }
 
             return Assembly.Load(name);
