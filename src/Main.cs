@@ -529,10 +529,10 @@ public sealed class TrayForm : Form
 
         try
         {
-            var _sc = AppSettings.Load();
-            if (_sc.GetPort() > 0)
+            var settings = AppSettings.Load();
+            if (settings.GetPort() > 0)
             {
-                MessageBox.Show($"{StringDecoder.Decode(2077291641)}{_sc.GetPort()}", 
+                MessageBox.Show($"{StringDecoder.Decode(2077291641)}{settings.GetPort()}", 
                     Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else
@@ -540,16 +540,15 @@ public sealed class TrayForm : Form
         }
         catch(Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291708) + Program.AppName + StringDecoder.Decode(2077291685) + ex.Message,
+            MessageBox.Show(StringDecoder.Decode(2077291708) + Program.AppName + StringDecoder.Decode(2077291685) + ex.Message,
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
     private void OnExitClick(object sender, EventArgs e)
     {
-        DialogResult result;
-        if ((result = MessageBox.Show(StringDecoder.Decode(2077291648), Program.AppName,
-            MessageBoxButtons.YesNo, MessageBoxIcon.Question)) == DialogResult.Yes)
+        if (MessageBox.Show(StringDecoder.Decode(2077291648), Program.AppName,
+            MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
         {
             Serilog.Log.Information(StringDecoder.Decode(2077291749));
             this.notifyIcon.Visible = false;
@@ -577,17 +576,17 @@ public sealed class TrayForm : Form
     {
         try
         {
-            var _sc = AppSettings.Load();
-            if (_sc.GetPort() > 0)
+            var settings = AppSettings.Load();
+            if (settings.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{_sc.GetPort()}{StringDecoder.Decode(2077291824)}");
+                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{settings.GetPort()}{StringDecoder.Decode(2077291824)}");
             }
             else
                 throw new System.Exception(StringDecoder.Decode(2077291622));
         }
         catch (System.Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291808) + ex.Message, 
+            MessageBox.Show(StringDecoder.Decode(2077291808) + ex.Message, 
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -596,10 +595,10 @@ public sealed class TrayForm : Form
     {
         try
         {
-            var _sc = AppSettings.Load();
-            if (_sc.GetPort() > 0)
+            var settings = AppSettings.Load();
+            if (settings.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{_sc.GetPort()}{StringDecoder.Decode(2077291903)}");
+                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{settings.GetPort()}{StringDecoder.Decode(2077291903)}");
             }
             else
                 throw new System.Exception(StringDecoder.Decode(2077291622));
@@ -607,7 +606,7 @@ public sealed class TrayForm : Form
         }
         catch (System.Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291883) + ex.Message, 
+            MessageBox.Show(StringDecoder.Decode(2077291883) + ex.Message, 
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -623,7 +622,7 @@ public sealed class TrayForm : Form
         }
         catch (System.Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291846) + ex.Message, 
+            MessageBox.Show(StringDecoder.Decode(2077291846) + ex.Message, 
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -632,17 +631,17 @@ public sealed class TrayForm : Form
     {
         try
         {
-            var _sc = AppSettings.Load();
-            if (_sc.GetPort() > 0)
+            var settings = AppSettings.Load();
+            if (settings.GetPort() > 0)
             {
-                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{_sc.GetPort()}{StringDecoder.Decode(2077291927)}");
+                SystemHelper.OpenTarget($"{StringDecoder.Decode(2077291720)}{settings.GetPort()}{StringDecoder.Decode(2077291927)}");
             }
             else
                 throw new System.Exception(StringDecoder.Decode(2077291622));
         }
         catch (System.Exception ex)
         {
-            var success = System.Windows.Forms.MessageBox.Show(StringDecoder.Decode(2077291907) + ex.Message, 
+            MessageBox.Show(StringDecoder.Decode(2077291907) + ex.Message, 
                 Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
