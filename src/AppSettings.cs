@@ -29,8 +29,8 @@ internal sealed class AppSettings
     private float _labelWidth = 4;
     private float _labelHeight = 6;
 
-    private string _labelBackColor = NetworkDeviceModeHandling.INDEPENDENT_THREAD;
-    private string _ribbonColor = InternetConnectionHandling.REUSE_SINGLE_CONNECTION;
+    private string _labelBackColor = NetworkDeviceModeHandling.DEFAULT_BACK_COLOR;
+    private string _ribbonColor = InternetConnectionHandling.DEFAULT_RIBBON_COLOR;
 
     private string _action = "Zebra Barcode Printer";
     private string _fileFormat = "VirtualZPLPrinter";

@@ -32,13 +32,13 @@ internal static class SettingsNames
 /// <summary>The default label back colour.</summary>
 internal static class NetworkDeviceModeHandling
 {
-    internal const string INDEPENDENT_THREAD = "#ffffff";
+    internal const string DEFAULT_BACK_COLOR = "#ffffff";
 }
 
 /// <summary>The default ribbon colour.</summary>
 internal static class InternetConnectionHandling
 {
-    internal const string REUSE_SINGLE_CONNECTION = "#000000";
+    internal const string DEFAULT_RIBBON_COLOR = "#000000";
 }
 
 /// <summary>The product's web address (a placeholder).</summary>
