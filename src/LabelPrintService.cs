@@ -359,13 +359,6 @@ internal sealed class LabelPrintService
     internal static bool IsJsonWrapped(string cmds)
     {
         //check if encoded data
-        int i = cmds.StartsWith("{") ? 1 : -1;
-        if (i > 0)
-        {
-            int j = cmds.EndsWith("}") ? 1 : -1;
-            return (j > 0);
-        }
-
-        return false;            
+        return cmds.StartsWith("{") && cmds.EndsWith("}");
     }
 }
